@@ -1,0 +1,19 @@
+using Misaro.Converters;
+using Misaro.Data;
+using Misaro.Plot;
+using Misaro.View;
+using System.Windows;
+
+namespace Misaro.Wiring.ViewModel
+{
+    public class WiringElementBc : WiringElement
+    {
+        /// <summary>
+        /// Adds nothing of its own; the plot element goes unchanged to the base.
+        /// </summary>
+        public WiringElementBc(PlotElementBC bc)
+            : base(bc)
+        { 
+        }
+    }
+}
