@@ -2,7 +2,7 @@ namespace BelmeVan.Core
 {
     using System.Globalization;
 
-    public class SxDouble
+    public static class SxDouble
     {
         /// <summary>
         /// Invariant parsing so text written by SxNumber reads back the same on any machine
@@ -13,7 +13,7 @@ namespace BelmeVan.Core
             return double.TryParse(s, style, CultureInfo.InvariantCulture, out result);
         }
 
-        public static bool TryParseInvariant(string s, out double result)
+        public static bool TryParseInvariant(this string s, out double result)
         {
             // NumberStyles.Any also accepts thousands separators and currency symbols.
             return double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out result);

@@ -2,13 +2,13 @@ namespace BelmeVan.Core
 {
     using System;
 
-    public class SxNumber
+    public static class SxNumber
     {
         /// <summary>
         /// Uses the invariant culture so the decimal separator is always "." and never clashes with
         /// ";" or ",".
         /// </summary>
-        public static string ToInvariantString(double number)
+        public static string ToInvariantString(this double number)
         {
             return number.ToString(System.Globalization.NumberFormatInfo.InvariantInfo);
         }
@@ -19,22 +19,22 @@ namespace BelmeVan.Core
             return number.ToString("F" + decimalPlaces.ToString(), System.Globalization.NumberFormatInfo.InvariantInfo);
         }
 
-        public static string ToInvariantString(float number)
+        public static string ToInvariantString(this float number)
         {
             return number.ToString(System.Globalization.NumberFormatInfo.InvariantInfo);
         }
 
-        public static string ToInvariantString(int number)
+        public static string ToInvariantString(this int number)
         {
             return number.ToString(System.Globalization.NumberFormatInfo.InvariantInfo);
         }
 
-        public static string ToInvariantString(uint number)
+        public static string ToInvariantString(this uint number)
         {
             return number.ToString(System.Globalization.NumberFormatInfo.InvariantInfo);
         }
 
-        public static string ToInvariantString(object number)
+        public static string ToInvariantString(this object number)
         {
             if (number is System.Double) { return ToInvariantString((double)number); }
             if (number is System.Single) { return ToInvariantString((float)number); }
@@ -45,7 +45,7 @@ namespace BelmeVan.Core
             return null;
         }
 
-        public static bool IsNumber(object number)
+        public static bool IsNumber(this object number)
         {
             return ((number is System.UInt32) || (number is System.Int32) || (number is System.Double) || (number is System.Single));
         }

@@ -23,7 +23,7 @@ namespace BelmeVan.Printing {
     /// Static helpers for printer lookup, page fitting, XPS printing and preview, and PDF export.
     /// All state is held in static fields that every caller shares.
     /// </summary>
-    public class PrintHelper {
+    public static class PrintHelper {
 
         /// <summary>
         /// Every queue query uses these types, so local queues and connected network printers are
@@ -198,7 +198,7 @@ namespace BelmeVan.Printing {
         /// <param name="centerToPage">If true, centers the element on the `size`</param>
         /// <param name="borderThickness"></param>
         /// <param name="scaleUp">If true, scales up the element to fit `size` - keeps ratio</param>
-        public static void FitFrameworkElementToPage(FrameworkElement fe, PageSize size, bool landscape, bool centerToPage, Thickness borderThickness, bool scaleUp) {
+        public static void FitFrameworkElementToPage(this FrameworkElement fe, PageSize size, bool landscape, bool centerToPage, Thickness borderThickness, bool scaleUp) {
             // Rotation and scale go into LayoutTransform so that layout sees the transformed
             // bounds. The centering offset goes into RenderTransform, which is applied after
             // layout.

@@ -4,13 +4,13 @@ using BelmeVan.Core;
 
 namespace BelmeVan.Xml
 {
-    public class XmlHelper
+    public static class XmlHelper
     {
         /// <summary>
         /// Returns false with result 0 both when the attribute is missing and when its text does
         /// not parse, so callers cannot tell the two apart.
         /// </summary>
-        public static bool ParseInt(XmlNode node, string attr, out int result)
+        public static bool ParseInt(this XmlNode node, string attr, out int result)
         {
             // node must be an element, because XmlNode.Attributes is null for other node types.
             if (node.Attributes[attr] != null)
@@ -25,7 +25,7 @@ namespace BelmeVan.Xml
             return false;
         }
 
-        public static bool ParseUInt(XmlNode node, string attr, out UInt32 result)
+        public static bool ParseUInt(this XmlNode node, string attr, out UInt32 result)
         {
             if (node.Attributes[attr] != null)
             {
@@ -39,7 +39,7 @@ namespace BelmeVan.Xml
             return false;
         }
 
-        public static bool ParseDouble(XmlNode node, string attr, out double result)
+        public static bool ParseDouble(this XmlNode node, string attr, out double result)
         {
             if (node.Attributes[attr] != null)
             {
@@ -53,7 +53,7 @@ namespace BelmeVan.Xml
             return false;
         }
 
-        public static bool ParseBool(XmlNode node, string attr, out bool result)
+        public static bool ParseBool(this XmlNode node, string attr, out bool result)
         {
             if (node.Attributes[attr] != null)
             {
@@ -69,7 +69,7 @@ namespace BelmeVan.Xml
             return false;
         }
 
-        public static string GetStringFromAttribute(XmlNode node, string attr)
+        public static string GetStringFromAttribute(this XmlNode node, string attr)
         {
             return GetStringFromAttribute(node, attr, true);
         }
@@ -78,7 +78,7 @@ namespace BelmeVan.Xml
         /// Returns null only when the attribute is absent; an attribute that is present but empty
         /// yields an empty string.
         /// </summary>
-        public static string GetStringFromAttribute(XmlNode node, string attr, bool trim)
+        public static string GetStringFromAttribute(this XmlNode node, string attr, bool trim)
         {
             if (node.Attributes[attr] != null)
             {
@@ -93,7 +93,7 @@ namespace BelmeVan.Xml
             return null;
         }
 
-        public static string GetChildText(XmlNode node, string childNodeName)
+        public static string GetChildText(this XmlNode node, string childNodeName)
         {
             if (node != null)
             {
