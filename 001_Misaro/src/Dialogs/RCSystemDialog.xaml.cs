@@ -85,7 +85,7 @@ namespace Misaro.Dialogs
             this.Close();
         }
 
-        private void NudValueChanged(object sender, RoutedPropertyChangedEventArgs<decimal> e)
+        private void NudValueChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
         {
             UpdateAdressValidationPanel();
         }
