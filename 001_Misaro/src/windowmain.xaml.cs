@@ -2370,11 +2370,11 @@ namespace Misaro
             SetInspectorItem(new ProjectPropertiesWrapper());
         }
 
-        private void SetInspectorItem(DetailsViewModelBase inspectorItem)
+        private void SetInspectorItem(BaseViewModel inspectorItem)
         {
             // The old item is cleaned up and cleared before the new one is set, so the bound view
             // lets go of it first.
-            var oldItem = InspectorItem as DetailsViewModelBase;
+            var oldItem = InspectorItem as BaseViewModel;
             if(oldItem != null)
             {
                 oldItem.Cleanup();

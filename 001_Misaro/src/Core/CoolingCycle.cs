@@ -4,8 +4,6 @@ using Misaro.Plot;
 using Misaro.Properties;
 using Misaro.Tracing;
 using Misaro.Utils;
-using Sx.WM;
-using Sx.WM.Controls;
 using BelmeVan.Utils;
 using System;
 using System.Collections.Generic;

@@ -36,6 +36,7 @@ namespace Misaro.Core
 
         EditPlot,
         EditFloorPlan,
+        VisualCompletion,
 
     };
 

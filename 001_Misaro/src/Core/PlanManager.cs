@@ -468,7 +468,7 @@ namespace Misaro.Core
         {
             // The current tool sees the key only when it comes from a window and the floor is in
             // ViewMode.NONE. GeneralKeyUp is raised in every case.
-            if (sender is Window && CurrentFloor.DisplayMode == ViewMode.NONE)
+            if (sender is Window && CurrentFloor.DisplayMode == FloorDisplayMode.EditPlot)
                 CurrentTool.OnWindowKeyUp(sender as Window, e);
 
             // Ctrl+Up and Ctrl+Down change the item scale by 1, unless the tool has already
@@ -522,12 +522,12 @@ namespace Misaro.Core
         {
             // Same conditions as HandleDeleteCommand, so the command is enabled exactly when
             // deleting would be offered.
-            return CurrentFloor != null && CurrentFloor.DisplayMode == ViewMode.NONE && (CurrentToolType == MisaroToolType.POINTER && Instance.CurrentFloor.SelectedPlotElements.Count > 0);
+            return CurrentFloor != null && CurrentFloor.DisplayMode == FloorDisplayMode.EditPlot && (CurrentToolType == MisaroToolType.POINTER && Instance.CurrentFloor.SelectedPlotElements.Count > 0);
         }
        
         public void HandleDeleteCommand(object sender, ExecutedRoutedEventArgs e)
         {
-            if (CurrentFloor.DisplayMode == ViewMode.NONE && CurrentToolType == MisaroToolType.POINTER && Instance.CurrentFloor.SelectedPlotElements.Count > 0)
+            if (CurrentFloor.DisplayMode == FloorDisplayMode.EditPlot && CurrentToolType == MisaroToolType.POINTER && Instance.CurrentFloor.SelectedPlotElements.Count > 0)
             {
                 if (MsgBox.ShowQuestion(Instance.CurrentFloor.SelectedPlotElements.Count > 1
                                             ? Resources.Question_DeleteElements : Resources.Question_DeleteElement, Resources.Caption_DeleteElement, true) == MsgBoxResult.Yes)

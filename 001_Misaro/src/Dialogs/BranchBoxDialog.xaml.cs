@@ -58,7 +58,7 @@ namespace Misaro.Dialogs
                     PortMappingItem item = new PortMappingItem()
                     {
                         Port = i + 1,
-                        ConnectedState = p.HasConnection ? PortMappingItemConnectionState.ConnectionExists : PortMappingItemConnectionState.NoConnection,
+                        ConnectedState = p.HasConnection ? PortMappingItemConnectionState.Connected : PortMappingItemConnectionState.NotConnected,
                         IsOverhang = (i >= newNumPorts),
                     };
 
@@ -67,7 +67,7 @@ namespace Misaro.Dialogs
 
                 // The mapping dialog appears only if a vanishing port is connected; otherwise the
                 // box is swapped without asking.
-                if (mappingItemsIU.Any(m => m.IsOverhang && m.ConnectedState != PortMappingItemConnectionState.NoConnection))
+                if (mappingItemsIU.Any(m => m.IsOverhang && m.ConnectedState != PortMappingItemConnectionState.NotConnected))
                 {
                     var dialog = new PortMappingDialog(mappingItemsIU) { Owner = this };
                     dialog.ShowDialog();

@@ -2,7 +2,6 @@ using Misaro.Core;
 using Misaro.Data;
 using Misaro.Data.Helpers;
 using Misaro.Floorplan;
-using Misaro.Plot.ResultPlotting;
 using Misaro.Utils;
 using BelmeVan.Controls;
 using System;

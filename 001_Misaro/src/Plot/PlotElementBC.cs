@@ -2,7 +2,6 @@ using Misaro.Controls;
 using Misaro.Core;
 using Misaro.Data;
 using Misaro.Data.Helpers;
-using Misaro.Integration;
 using Misaro.Media;
 using Misaro.Properties;
 using Misaro.Tracing;

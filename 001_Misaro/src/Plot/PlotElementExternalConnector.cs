@@ -1,8 +1,6 @@
 using Misaro.Core;
 using Misaro.Data;
 using Misaro.Data.Helpers;
-using Misaro.Localization;
-using Misaro.Localization.Entities;
 using Misaro.Tracing;
 using System;
 using System.Collections.Generic;
@@ -11,10 +9,6 @@ using System.Printing;
 using System.Windows;
 using System.Windows.Controls;
 using Misaro.Controls;
-using Misaro.Core.ExportImport;
-using Misaro.Serialization.Entities.Core;
-using Serialization.Entities.Core;
-using SxBasicSharp.PiecewiseFunctionExtensions;
 using BelmeVan.Utils;
 
 namespace Misaro.Plot

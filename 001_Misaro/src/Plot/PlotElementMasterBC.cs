@@ -9,7 +9,6 @@ using Misaro.Controls;
 using Misaro.Core;
 using Misaro.Data;
 using Misaro.Data.Helpers;
-using Misaro.GUI;
 using Misaro.Media;
 using Misaro.Tracing;
 using CR = Misaro.Properties.Resources;

@@ -5,7 +5,6 @@ using BelmeVan.Utils;
 using Misaro.Controls;
 using Misaro.Core;
 using Misaro.Data;
-using PIPINGCCIF;
 
 namespace Misaro.Plot
 {

@@ -4,7 +4,6 @@ using Misaro.Data;
 using Misaro.Data.Helpers;
 using Misaro.Tracing;
 using Misaro.Utils;
-using BelmeVan.Base;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,16 +1,6 @@
 using Misaro.Controls;
-using Misaro.Controls.Dialogs;
 using Misaro.Core;
 using Misaro.Data;
-using Misaro.DomainLayerInterface;
-using Misaro.Electrical;
-using Misaro.PipingModificationFeature;
-using Misaro.Plot.Drawing;
-using Misaro.Plot.Indication;
-using Misaro.Plot.Line;
-using Misaro.Plot.Node;
-using Misaro.Plot.Node.Event;
-using Misaro.Plot.Port;
 
 namespace Misaro.Plot
 {

@@ -3,7 +3,7 @@ using Misaro.Data;
 
 namespace Misaro.Plot.Wrapper
 {
-    public class ControlSystemWrapper : DetailsViewModelBase
+    public class ControlSystemWrapper : BaseViewModel
     {
         public ControlSystemWrapper(ControlSystem controlSystem)
         {

@@ -5,7 +5,7 @@ using Misaro.Data;
 
 namespace Misaro.Plot.Wrapper
 {
-    public abstract class ElementWrapperBase : DetailsViewModelBase, IDataErrorInfo
+    public abstract class ElementWrapperBase : BaseViewModel, IDataErrorInfo
     {
         private uint _address;
 

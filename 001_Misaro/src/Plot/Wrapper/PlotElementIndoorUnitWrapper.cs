@@ -1,8 +1,6 @@
-using Misaro.Abstract;
 using Misaro.Core;
 using Misaro.Data;
 using Misaro.Dialogs;
-using Misaro.Util;
 using BelmeVan.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

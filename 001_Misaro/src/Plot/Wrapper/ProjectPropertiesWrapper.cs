@@ -7,7 +7,7 @@ namespace Misaro.Plot.Wrapper
     /// <summary>
     /// Details view model for the project properties panel, holding no state of its own.
     /// </summary>
-    public class ProjectPropertiesWrapper : DetailsViewModelBase
+    public class ProjectPropertiesWrapper : BaseViewModel
     {
 
         public ProjectPropertiesWrapper()

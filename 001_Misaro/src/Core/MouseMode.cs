@@ -2,12 +2,6 @@ using System;
 
 namespace Misaro.Core
 {
-	public enum FloorDisplayMode
-	{
-		EditPlot, // Target management
-		EditFloorPlan, // Floor Plan management
-	}
-
 	/// <summary>Device Status</summary>
 	public enum MouseMode
 	{
