@@ -1030,7 +1030,7 @@ namespace Misaro
         {
             // Only cycles created by the user ask for a series. Startup and other contexts keep
             // the dialog away.
-            if (e.Context == CreationContext.UserAction)
+            if (e.Context == CreationContext.Default)
             {
                 SelectSeries(sender as CoolingCycle);
             }

@@ -68,7 +68,7 @@ public static class DesignToolInterface {
             ServerState = DesignToolServerState.Starting;
             try {
                 // Port 50000 must match the port SendRequest connects to.
-                ServerState = PIPINGCCIF.IF.BeginServer("50", "Celsius", "kg", "m", "kW", 50000) ? DesignToolServerState.Running : DesignToolServerState.Stopped;
+                ServerState = PIPINGCCIF.IF.BeginServer("50", "Celsius", "kg", "m", "kW", 50000) ? DesignToolServerState.Running : DesignToolServerState.Stopping;
                 if (ServerState == DesignToolServerState.Running) {
                     OnStarted();
                 }

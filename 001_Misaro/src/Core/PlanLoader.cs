@@ -1,7 +1,7 @@
 using Misaro.BlackBoxCommunication;
 using Misaro.Data;
-using Misaro.Extensions;
 using Misaro.Floorplan;
+using Misaro.IO;
 using Misaro.Plot;
 using Misaro.Properties;
 using Misaro.Tools;
@@ -931,12 +931,12 @@ namespace Misaro.Core
 						string productCode = innerNode.Attributes["ProductCode"].Value;
 						foreach ( IExportable exportable in exportables ) {
 							if ( exportable.ProductCode == productCode ) {
-								// With OverwriteAll or OnlyOverwriteZeroPrice, every matching item
+								// With OverwriteAll or Overwrite, every matching item
 								// is set. With any other mode, only items whose price is still
 								// exactly 0 are set. Only the first exportable with this product
 								// code is updated, because of the break.
 								if ( importMode == ImportOptions.OverwriteAll
-									|| importMode == ImportOptions.OnlyOverwriteZeroPrice
+									|| importMode == ImportOptions.Overwrite
 									|| exportable.Price == 0 ) {
 
 									double price;
@@ -1982,7 +1982,7 @@ namespace Misaro.Core
 					// try set IP address....
 					string ipAddress = xmlRc?.Attributes?["IpAddress"]?.Value;
 					if ( ipAddress != null ) {
-						systemRc.IpAddress = IpAddress.Parse(ipAddress);
+						systemRc.IpAddress = System.Net.IPAddress.Parse(ipAddress);
 					}
 
 					// create and preserve unit linkage

@@ -692,7 +692,7 @@ namespace Misaro.Core
             
             foreach (PlotElement plotElement in Instance.PlotElementsAll)
             {
-                plotElement.UpdateConnections(updateChildren: true, isInitial: false);
+                plotElement.UpdateConnections(true, false);
                 plotElement.UpdateDescendantsDataPanels();
             }
 

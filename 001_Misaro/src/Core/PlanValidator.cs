@@ -37,7 +37,7 @@ namespace Misaro.Core
             if (cycle.PreferredRefrigerant != null)
             {
                 var pcRefrigerant = (RefrigerantType)cycle.PreferredRefrigerant;
-                if (pcRefrigerant != RefrigerantType.Unknown)
+                if (pcRefrigerant != RefrigerantType.Undefined)
                 {
                     return unitData?.Refrigerants?.Contains(pcRefrigerant) == true;
                 }
@@ -45,7 +45,7 @@ namespace Misaro.Core
                 return false;
             }
 
-            if (cycle.Refrigerant == RefrigerantType.Unknown)
+            if (cycle.Refrigerant == RefrigerantType.Undefined)
             {
                 // unknown means the design tool has to decide
                 return true;
@@ -60,7 +60,7 @@ namespace Misaro.Core
         /// </summary>
         public static bool CanPlaceOutdoorRefrigerantInFloor(CoolingCycle cycle, OutdoorUnitData unitData)
         {
-            if (cycle.PreferredRefrigerant != null && cycle.PreferredRefrigerant != RefrigerantType.Unknown)
+            if (cycle.PreferredRefrigerant != null && cycle.PreferredRefrigerant != RefrigerantType.Undefined)
             {
                 var pcRefrigerant = (RefrigerantType)cycle.PreferredRefrigerant;
                 return unitData?.Refrigerants?.Contains(pcRefrigerant) == true;
@@ -78,7 +78,7 @@ namespace Misaro.Core
             if (cycle.PreferredRefrigerant != null)
             {
                 var pcRefrigerant = (RefrigerantType)cycle.PreferredRefrigerant;
-                if (pcRefrigerant != RefrigerantType.Unknown)
+                if (pcRefrigerant != RefrigerantType.Undefined)
                 {
                     return unitData?.Refrigerants?.Contains(pcRefrigerant) == true;
                 }
@@ -86,7 +86,7 @@ namespace Misaro.Core
                 return false;
             }
 
-            if (cycle.Refrigerant == RefrigerantType.Unknown)
+            if (cycle.Refrigerant == RefrigerantType.Undefined)
             {
                 // unknown means the design tool has to decide
                 return true;
@@ -227,7 +227,7 @@ namespace Misaro.Core
                 // While the cycle has a concrete series, at least one required outdoor unit must
                 // belong to it. Once an outdoor unit is placed, that exact unit must be in the
                 // required list.
-                if (cycle.Series != OutdoorUnitSeries.None && cycle.Series != OutdoorUnitSeries.All &&
+                if (cycle.Series != OutdoorUnitSeries.Undefined && cycle.Series != OutdoorUnitSeries.All &&
                     indoorUnit.RequiredOutdoorUnits.All(ou => ou.Series != cycle.Series))
                 {
                     return false;
@@ -1248,7 +1248,7 @@ namespace Misaro.Core
         {
             var result = new Dictionary<ElementSharedData, ElementSharedData>();
             foreach (var d in cycle.PlotElements.SelectMany(c => c.GetSelfAndChildrenData())
-                         .Where(d => d != null && d.Archive != ArchiveStatus.None))
+                         .Where(d => d != null && d.Archive != ArchiveStatus.Default))
             {
                 if (d.Archive == ArchiveStatus.Replaced)
                 {

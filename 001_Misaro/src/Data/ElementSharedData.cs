@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Media.Media3D;
-using Misaro.Data.RequiredDataSets;
-using Misaro.Interior;
 using Misaro.Plot;
 using BelmeVan.Utils;
 

@@ -7,9 +7,6 @@ using System.Runtime.CompilerServices;
 using System.Security;
 using Misaro.Annotations;
 using Misaro.Core;
-using Misaro.Core.Helpers;
-using Misaro.Data.Elements;
-using Misaro.Data.Elements.Records;
 using Misaro.Data.Helpers;
 using Misaro.Plot;
 

@@ -7,6 +7,7 @@ using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Linq;
+using System.Net;
 using System.Runtime.CompilerServices;
 
 namespace Misaro.Data
@@ -64,8 +65,8 @@ namespace Misaro.Data
 
         public bool HasIpAddress { get; private set; }
 
-        private IpAddress _ipAddress;
-        public IpAddress IpAddress
+        private IPAddress _ipAddress;
+        public IPAddress IpAddress
         {
             get { return _ipAddress; }
             set

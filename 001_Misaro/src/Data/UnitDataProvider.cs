@@ -720,7 +720,7 @@ namespace Misaro.Data
                     if (childNode.Attributes["unitType"]?.Value != null)
                         iuType = (IndoorUnitTypes)Enum.Parse(typeof(IndoorUnitTypes), childNode.Attributes["unitType"].Value);
 
-                    PipeSystemType childPipeSystemType = PipeSystemType.Air;
+                    PipeSystemType childPipeSystemType = PipeSystemType.Refrigerant;
                     // Only the exact value "Water" selects water piping. Anything else is air.
                     if (childNode.Attributes["pipeSystemType"] != null && childNode.Attributes["pipeSystemType"].Value == "Water")
                         childPipeSystemType = PipeSystemType.Water;
@@ -1207,8 +1207,8 @@ namespace Misaro.Data
             if (bc.Attributes == null || bc.Name != "BC" || bc.Attributes["name"] == null)
                 return null;
 
-            // Only the exact text "Hbc" selects HBC. Any other value, or none, gives SCHDBC.
-            var systemType = (bc.Attributes["systemType"]?.Value != null && bc.Attributes["systemType"].Value == "Hbc") ? BCData.BcSystemType.HBC : BCData.BcSystemType.SCHDBC;
+            // Only the exact text "Hbc" selects Hbc. Any other value, or none, gives Bc.
+            var systemType = (bc.Attributes["systemType"]?.Value != null && bc.Attributes["systemType"].Value == "Hbc") ? BCData.BcSystemType.Hbc : BCData.BcSystemType.Bc;
             BCData data = new BCData(bc.Attributes["name"].Value, uint.Parse(bc.Attributes["ports"].Value), bcType, systemType);
             // An absent or non-numeric value keeps the value set by the BCData constructor.
             data.MaxTotalIndoorUnitCapacity = GetUint32ValueFromXmlAttribute(bc.Attributes["maxIndoorCapacity"], data.MaxTotalIndoorUnitCapacity);

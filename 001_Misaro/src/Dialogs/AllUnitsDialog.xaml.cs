@@ -3,7 +3,6 @@ using Misaro.Properties;
 using System.Linq;
 using System.Windows;
 using System.Windows.Input;
-using PropertyData = Misaro.Data.PropertyData;
 
 namespace Misaro.Dialogs
 {

@@ -133,7 +133,7 @@ namespace Misaro.Dialogs
             // Auf Neustart hinweisen
             if (cultureChanged)
             {
-                BelmeVan.Forms.MsgBox.ShowInfo(Resources.Note_RestartApplicationToApplyChangedSettings);
+                BelmeVan.Forms.MsgBox.ShowInfo(Properties.Resources.Note_RestartApplicationToApplyChangedSettings);
             }
         }
 

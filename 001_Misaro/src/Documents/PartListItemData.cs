@@ -5,7 +5,6 @@ using System.Resources;
 using Misaro.Data;
 using Misaro.Properties;
 
-using BelmeVan.Common;
 namespace Misaro.Documents
 {
     /// <summary>

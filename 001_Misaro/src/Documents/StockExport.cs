@@ -91,7 +91,7 @@ namespace Misaro.Documents
                     // not ElementSharedData are always exported.
                     if ( elementSharedData != null 
                         && !options.HasFlag(StockExportOptions.ArchivedElements) 
-                        && elementSharedData.Archive != ArchiveStates.Active) 
+                        && elementSharedData.Archive != ArchiveStatus.Default) 
                         continue;
                     
                     

@@ -7,6 +7,7 @@ using System.Windows.Input;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Misaro.Utils;
+using BelmeVan.Imaging;
 
 namespace Misaro.Floorplan
 {

@@ -7,7 +7,6 @@ using Misaro.Floorplan.Tools;
 using System.Collections.Generic;
 using System.Xml;
 using Misaro.Core;
-using Misaro.ProjectManagement;
 using Misaro.Utils;
 using Misaro.Floorplan.StructuralElements;
 using Misaro.Floorplan.Dialogs;
@@ -358,6 +357,9 @@ namespace Misaro.Floorplan
             if (_propertiesWindow != null)
             {
                 _propertiesWindow.Closed -= _propertiesWindow_Closed;
+                // The property panels are shared, so the closed window must let go of its panel
+                // before the next window can show it.
+                _propertiesWindow.ContentElement = null;
                 _propertiesWindow = null;
             }
         }

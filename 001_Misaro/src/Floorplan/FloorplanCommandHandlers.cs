@@ -33,10 +33,11 @@ namespace Misaro.Floorplan {
       if (d != null) {
         RoomDrawing rd = d as RoomDrawing;
         if (rd != null) {
-          FPDialogRoomDetails frd = new FPDialogRoomDetails(rd);
+          FPPropertiesWindow frd = FPManager.PropertiesWindow;
+          frd.ContentElement = rd.GetPropertyControl();
           // The dialog gets an owner only when the drawing's footprint has a top window; otherwise
           // it opens without one.
-          Window fw = d.ParentFootPrint.GetTopParentWindow();
+          Window fw = Window.GetWindow(d.ParentFootPrint);
           if (fw != null) {
             frd.Owner = fw;
           }
@@ -62,16 +63,18 @@ namespace Misaro.Floorplan {
       FPElement element = e.Parameter as FPElement;
       if (element != null) {
         if (element is FPElementWindow) {
-          FPDialogWindowDetails fdwd = new FPDialogWindowDetails((element as FPElementWindow));
+          FPPropertiesWindow fdwd = FPManager.PropertiesWindow;
+          fdwd.ContentElement = (element as FPElementWindow).GetPropertyControl();
           // The owner comes from the current footprint, not from the element's own footprint.
-          Window fw = FPTool.CurrentFootPrint.GetTopParentWindow();
+          Window fw = Window.GetWindow(FPTool.CurrentFootPrint);
           if (fw != null) {
             fdwd.Owner = fw;
           }
           fdwd.ShowDialog();
         } else if (element is FPElementDoor) {
-          FPDialogDoorDetails fddd = new FPDialogDoorDetails((element as FPElementDoor));
-          Window fw = FPTool.CurrentFootPrint.GetTopParentWindow();
+          FPPropertiesWindow fddd = FPManager.PropertiesWindow;
+          fddd.ContentElement = (element as FPElementDoor).GetPropertyControl();
+          Window fw = Window.GetWindow(FPTool.CurrentFootPrint);
           if (fw != null) {
             fddd.Owner = fw;
           }

@@ -13,7 +13,7 @@ namespace Misaro.Hvrf
         /// Returns -1.0 when the cycle is not HVRF, is not easy-valid, or has no branch load.
         /// Callers must treat a negative value as "not available".
         /// </summary>
-        public static double GetTotalWaterAmount(CoolingCycle cycle)
+        public static double GetTotalWaterAmount(this CoolingCycle cycle)
         {
             if (cycle?.IsHvrf() == true && cycle?.IsValidCycle?.IsEasyValid == true)
             {
@@ -86,7 +86,7 @@ namespace Misaro.Hvrf
 
         public static DiameterSet GetDefaultWaterPipeValues()
         {
-            return new DiameterSet(20)
+            return new DiameterSet(20, -1, -1)
             {
                 PipeSystemType = PipeSystemType.Water,
             };

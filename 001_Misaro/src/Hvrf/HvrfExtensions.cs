@@ -21,7 +21,7 @@ namespace Misaro.Hvrf
             }
 
             // Only the R2, None and Y series can be HVRF. Every other series is false at once.
-            if (cycle.Series != OutdoorUnitSeries.R2 && cycle.Series != OutdoorUnitSeries.None && cycle.Series != OutdoorUnitSeries.Y)
+            if (cycle.Series != OutdoorUnitSeries.R2 && cycle.Series != OutdoorUnitSeries.Undefined && cycle.Series != OutdoorUnitSeries.Y)
             {
                 return false;
             }

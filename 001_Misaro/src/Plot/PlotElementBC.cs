@@ -157,7 +157,7 @@ namespace Misaro.Plot
                 // later calls.
                 if (string.IsNullOrEmpty(_labelText))
                 {
-                    _labelText = Resources.Abbreviation_BCController;
+                    _labelText = Properties.Resources.Abbreviation_BCController;
                 }
 
                 _tbLabel.Background = Brushes.Transparent;
@@ -176,7 +176,7 @@ namespace Misaro.Plot
                 _tbLabel.Margin = new Thickness(1, 6.5, 0, 0);
                 // The print label ignores _labelText and always shows the abbreviation, device
                 // name and address.
-                _tbLabel.Text = $@" {Resources.Abbreviation_BCController} ({BCProperties.DeviceName}), {Resources.Abbreviation_Address} {Address.Address} ";
+                _tbLabel.Text = $@" {Properties.Resources.Abbreviation_BCController} ({BCProperties.DeviceName}), {Properties.Resources.Abbreviation_Address} {Address.Address} ";
             }
         }
 
@@ -696,7 +696,7 @@ namespace Misaro.Plot
             else if (!(remoteElement is PlotElementTPiece))
             {
                 //Not an indoor unit nor a valid t-piece
-                PointerMessage.SetMessage(Resources.Warning_OnlyTpiecesOrIndoorUnitAllowedAfterBc, Resources.Title_CannotConnectPipe);
+                PointerMessage.SetMessage(Properties.Resources.Warning_OnlyTpiecesOrIndoorUnitAllowedAfterBc, Properties.Resources.Title_CannotConnectPipe);
                 return false;
             }
 
@@ -715,19 +715,19 @@ namespace Misaro.Plot
                 {
                     if (!IsCompatibleIndoorUnit(iu))
                     {
-                        PointerMessage.SetMessage(string.Format(Resources.Warning_IndoorUnitIsNotCompatibleWithThisBc, iu.ShortName), Resources.Title_CannotConnectPipe);
+                        PointerMessage.SetMessage(string.Format(Properties.Resources.Warning_IndoorUnitIsNotCompatibleWithThisBc, iu.ShortName), Properties.Resources.Title_CannotConnectPipe);
                         return false;
                     }
 
                     uint indoorUnitCapacity = remoteElement.GetBranchLoad().TotalCapacityCode;
                     if (indoorUnitCapacity > MaxSingleIndoorUnitCapacityOnPort)
                     {
-                        PointerMessage.SetMessage(Resources.Error_TooHighIndoorUnitCapacityOnBCPort, Resources.Title_CannotConnectPipe);
+                        PointerMessage.SetMessage(Properties.Resources.Error_TooHighIndoorUnitCapacityOnBCPort, Properties.Resources.Title_CannotConnectPipe);
                         return false;
                     }
                     else if (indoorUnitCapacity >= MIN_JOINT_REQUIRING_CAPACITY && !HasFreePortsToBlock())
                     {
-                        PointerMessage.SetMessage(Resources.Warning_JointRequiredAndFreePortsToBlock, Resources.Title_CannotConnectPipe);
+                        PointerMessage.SetMessage(Properties.Resources.Warning_JointRequiredAndFreePortsToBlock, Properties.Resources.Title_CannotConnectPipe);
                         return false;
                     }
 
@@ -768,7 +768,7 @@ namespace Misaro.Plot
                 bool isConnectionPossible = (indoorUnitCounter < NUM_MAX_ALLOWED_INDOOR_UNITS_ON_PORT) && !((accumulatedCapacity + iu.GetBranchLoad().TotalCapacityCode) > MaxTotalIndoorUnitCapacityOnPort);
                 if (!isConnectionPossible)
                 {
-                    PointerMessage.SetMessage(string.Format(Resources.Warning_CannotConnectToBcBecauseMaximumNumberOfIndoorUnitsOrCapacityExceeds, NUM_MAX_ALLOWED_INDOOR_UNITS_ON_PORT, MaxTotalIndoorUnitCapacityOnPort), Resources.Title_CannotConnectPipe);
+                    PointerMessage.SetMessage(string.Format(Properties.Resources.Warning_CannotConnectToBcBecauseMaximumNumberOfIndoorUnitsOrCapacityExceeds, NUM_MAX_ALLOWED_INDOOR_UNITS_ON_PORT, MaxTotalIndoorUnitCapacityOnPort), Properties.Resources.Title_CannotConnectPipe);
                 }
                 return isConnectionPossible;
             }
@@ -813,7 +813,7 @@ namespace Misaro.Plot
                     // uses each unit's own code, not its branch load.
                     if (((++indoorUnitCounter) > NUM_MAX_ALLOWED_INDOOR_UNITS_ON_PORT) || ((accumulatedCapacity += plotElementIndoorUnit.UnitProperties.Code) > MaxTotalIndoorUnitCapacityOnPort))
                     {
-                        PointerMessage.SetMessage(string.Format(Resources.Warning_CannotConnectToBcBecauseMaximumNumberOfIndoorUnitsOrCapacityExceeds, NUM_MAX_ALLOWED_INDOOR_UNITS_ON_PORT, MaxTotalIndoorUnitCapacityOnPort), Resources.Title_CannotConnectPipe);
+                        PointerMessage.SetMessage(string.Format(Properties.Resources.Warning_CannotConnectToBcBecauseMaximumNumberOfIndoorUnitsOrCapacityExceeds, NUM_MAX_ALLOWED_INDOOR_UNITS_ON_PORT, MaxTotalIndoorUnitCapacityOnPort), Properties.Resources.Title_CannotConnectPipe);
                         return false;
                     }
                 }
@@ -821,13 +821,13 @@ namespace Misaro.Plot
                 {
                     if (++tpieceCounter > NUM_MAX_ALLOWED_TPIECE_ON_PORT)
                     {
-                        PointerMessage.SetMessage(string.Format(Resources.Warning_CannotConnectToBcBecauseMaximumNumberOfTpiecesOnPortExceeds, NUM_MAX_ALLOWED_TPIECE_ON_PORT), Resources.Title_CannotConnectPipe);
+                        PointerMessage.SetMessage(string.Format(Properties.Resources.Warning_CannotConnectToBcBecauseMaximumNumberOfTpiecesOnPortExceeds, NUM_MAX_ALLOWED_TPIECE_ON_PORT), Properties.Resources.Title_CannotConnectPipe);
                         return false;
                     }
                 }
                 else if (!(element is PlotElementExternalSubConnector))
                 {
-                    PointerMessage.SetMessage(Resources.Warning_OnlyTpiecesOrIndoorUnitAllowedAfterBc, Resources.Title_CannotConnectPipe);
+                    PointerMessage.SetMessage(Properties.Resources.Warning_OnlyTpiecesOrIndoorUnitAllowedAfterBc, Properties.Resources.Title_CannotConnectPipe);
                     return false;
                 }
             }
@@ -913,7 +913,7 @@ namespace Misaro.Plot
             // A joint that found no port to block makes the whole branch invalid.
             if (_hasBlockedPortConflict)
             {
-                Tracer.AddMessage(Resources.Error_TooFewPortsForHighCapacityJoints, TracingCategories.Error);
+                Tracer.AddMessage(Properties.Resources.Error_TooFewPortsForHighCapacityJoints, TracingCategories.Error);
                 return false;
             }
 
@@ -931,7 +931,7 @@ namespace Misaro.Plot
                         uint puCapacity = port.RemoteElement.GetBranchLoad().TotalCapacityCode;
                         if (puCapacity > MaxSingleIndoorUnitCapacityOnPort)
                         {
-                            Tracer.AddMessage($"{Resources.Error_TooHighIndoorUnitCapacityOnBCPort}\n({ShortName}, P{puCapacity}, max. P{MaxSingleIndoorUnitCapacityOnPort})", TracingCategories.Error);
+                            Tracer.AddMessage($"{Properties.Resources.Error_TooHighIndoorUnitCapacityOnBCPort}\n({ShortName}, P{puCapacity}, max. P{MaxSingleIndoorUnitCapacityOnPort})", TracingCategories.Error);
                             return false;
                         }
 
@@ -942,7 +942,7 @@ namespace Misaro.Plot
                         uint puCapacity = port.RemoteElement.GetBranchLoad().TotalCapacityCode;
                         if (puCapacity > MaxTotalIndoorUnitCapacityOnPort)
                         {
-                            Tracer.AddMessage($"{Resources.Error_TooHighIndoorUnitBranchCapacityOnBCPortBranch}\n({ShortName}, P{puCapacity}, max. P{MaxTotalIndoorUnitCapacityOnPort})", TracingCategories.Error);
+                            Tracer.AddMessage($"{Properties.Resources.Error_TooHighIndoorUnitBranchCapacityOnBCPortBranch}\n({ShortName}, P{puCapacity}, max. P{MaxTotalIndoorUnitCapacityOnPort})", TracingCategories.Error);
                             return false;
                         }
 
@@ -957,7 +957,7 @@ namespace Misaro.Plot
             // with zero.
             if (countConnectedDescendants == 0)
             {
-                Tracer.AddMessage(Resources.Warning_BCWithoutIndoorUnits, TracingCategories.Warning);
+                Tracer.AddMessage(Properties.Resources.Warning_BCWithoutIndoorUnits, TracingCategories.Warning);
             }
 
             return CheckTotalIndoorUnitCapacity(totalCapacityJUs);
@@ -971,9 +971,9 @@ namespace Misaro.Plot
         {
             if (totalCapacity > MaxTotalIndoorUnitCapacity)
             {
-                var strErrorMessage = $"{Resources.Error_TooHighIndoorUnitCapacityOnBC}\n({ShortName}, P{totalCapacity}, max. P{MaxTotalIndoorUnitCapacity})";
+                var strErrorMessage = $"{Properties.Resources.Error_TooHighIndoorUnitCapacityOnBC}\n({ShortName}, P{totalCapacity}, max. P{MaxTotalIndoorUnitCapacity})";
                 Tracer.AddMessage(strErrorMessage, TracingCategories.Error);
-                PointerMessage.SetMessage(strErrorMessage, Resources.Title_CannotConnectPipe);
+                PointerMessage.SetMessage(strErrorMessage, Properties.Resources.Title_CannotConnectPipe);
                 return false;
             }
 
@@ -1253,14 +1253,14 @@ namespace Misaro.Plot
             // reflect the current connections.
             var load = GetBranchLoad();
 
-            toolTip.Headline = Resources.Translation_BCController;
-            toolTip.Body = $"{Resources.Translation_Model}:\t\t{BCProperties.DeviceName} " +
-                           $"\n{Resources.Translation_Ports}:\t{_portSegments.Count} " +
-                           $"\n\n{Resources.Translation_AggregateCapacity}: " +
-                           $"\n{Resources.Translation_CapacityCode}:\tP {load.TotalCapacityCode} " +
-                           $"\n{Resources.Translation_Capacity}:\t{load.TotalCoolingCapacity:0.0} {Resources.Unit_KW} " +
-                           $"\n{Resources.Translation_HeatingCapacity}:\t{load.TotalHeatingCapacity:0.0} {Resources.Unit_KW} " +
-                           $"\n\n{Resources.Translation_Address}:\t\t{Address.Address}";
+            toolTip.Headline = Properties.Resources.Translation_BCController;
+            toolTip.Body = $"{Properties.Resources.Translation_Model}:\t\t{BCProperties.DeviceName} " +
+                           $"\n{Properties.Resources.Translation_Ports}:\t{_portSegments.Count} " +
+                           $"\n\n{Properties.Resources.Translation_AggregateCapacity}: " +
+                           $"\n{Properties.Resources.Translation_CapacityCode}:\tP {load.TotalCapacityCode} " +
+                           $"\n{Properties.Resources.Translation_Capacity}:\t{load.TotalCoolingCapacity:0.0} {Properties.Resources.Unit_KW} " +
+                           $"\n{Properties.Resources.Translation_HeatingCapacity}:\t{load.TotalHeatingCapacity:0.0} {Properties.Resources.Unit_KW} " +
+                           $"\n\n{Properties.Resources.Translation_Address}:\t\t{Address.Address}";
 
             ToolTip = toolTip;
         }

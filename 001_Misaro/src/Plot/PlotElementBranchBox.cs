@@ -189,7 +189,7 @@ namespace Misaro.Plot
             {
                 if (!indoorUnit.IsMultisplitCompatible)
                 {
-                    PointerMessage.SetMessage(Resources.Warning_CannotConnectVRFIndoorUnitToBranchBox, Resources.Title_CannotConnectPipe);
+                    PointerMessage.SetMessage(Properties.Resources.Warning_CannotConnectVRFIndoorUnitToBranchBox, Properties.Resources.Title_CannotConnectPipe);
                     return false;
                 }
 
@@ -212,7 +212,7 @@ namespace Misaro.Plot
                 }
                 if (indoorUnitCount > 0)
                 {
-                    PointerMessage.SetMessage(Resources.Warning_OnlyOneIndoorUnitAllowedOnBranchBox, Resources.Title_CannotConnectPipe);
+                    PointerMessage.SetMessage(Properties.Resources.Warning_OnlyOneIndoorUnitAllowedOnBranchBox, Properties.Resources.Title_CannotConnectPipe);
                     return false;
                 }
 
@@ -234,7 +234,7 @@ namespace Misaro.Plot
                     };
                     if (currentlyExisting >= validCountTotaly)
                     {
-                        PointerMessage.SetMessage(string.Format("Insgesamt sind max. {0} Innengeräte an den PAC-MK Boxen möglich.", validCountTotaly), Resources.Title_CannotConnectPipe);
+                        PointerMessage.SetMessage(string.Format("Insgesamt sind max. {0} Innengeräte an den PAC-MK Boxen möglich.", validCountTotaly), Properties.Resources.Title_CannotConnectPipe);
                         return false;
                     }
                 }
@@ -244,7 +244,7 @@ namespace Misaro.Plot
             }
             else
             {
-                PointerMessage.SetMessage(Resources.Warning_OnlyIndoorUnitsCanConnectToBranchBox, Resources.Title_CannotConnectPipe);
+                PointerMessage.SetMessage(Properties.Resources.Warning_OnlyIndoorUnitsCanConnectToBranchBox, Properties.Resources.Title_CannotConnectPipe);
                 return false;
             }
         }
@@ -363,7 +363,7 @@ namespace Misaro.Plot
                     return CanConnect(portLocal, subconnector.RemotePortOnRemoteSubConnectorElement);
                 }
 
-                PointerMessage.SetMessage(Resources.Warning_BranchBoxCannotBeConnectedToUnit, Resources.Title_CannotConnectPipe);
+                PointerMessage.SetMessage(Properties.Resources.Warning_BranchBoxCannotBeConnectedToUnit, Properties.Resources.Title_CannotConnectPipe);
                 return false;
             }
             else
@@ -379,7 +379,7 @@ namespace Misaro.Plot
 
             if (!PortsToIndoorUnits.Any(p => p.RemoteElement != null))
             {
-                Tracer.AddMessage(Resources.Error_BranchBoxWithoutIndoorUnit, TracingCategories.Error);
+                Tracer.AddMessage(Properties.Resources.Error_BranchBoxWithoutIndoorUnit, TracingCategories.Error);
                 return false;
             }
 
@@ -519,14 +519,14 @@ namespace Misaro.Plot
             var branchLoad = GetBranchLoad();
             KPToolTip tip = new()
             {
-                Headline = Resources.Translation_BranchBox,
-                Body = $"{Resources.Translation_Model}:\t\t{BranchBoxProperties.DeviceName} \n" +
-                            $"{Resources.Translation_Ports}:\t{_portSegments.Count} \n\n" +
-                            $"{Resources.Translation_AggregateCapacity}: \n" +
-                            $"{Resources.Translation_CapacityCode}:\tP {branchLoad.TotalCapacityCode} \n" +
-                            $"{Resources.Translation_Capacity}:\t{branchLoad.TotalCoolingCapacity.ToString("0.0")} {Resources.Unit_KW} \n" +
-                            $"{Resources.Translation_HeatingCapacity}:\t{branchLoad.TotalHeatingCapacity.ToString("0.0")} {Resources.Unit_KW}\n" +
-                            $"{Resources.Translation_Address}:\t{Address.Address}"
+                Headline = Properties.Resources.Translation_BranchBox,
+                Body = $"{Properties.Resources.Translation_Model}:\t\t{BranchBoxProperties.DeviceName} \n" +
+                            $"{Properties.Resources.Translation_Ports}:\t{_portSegments.Count} \n\n" +
+                            $"{Properties.Resources.Translation_AggregateCapacity}: \n" +
+                            $"{Properties.Resources.Translation_CapacityCode}:\tP {branchLoad.TotalCapacityCode} \n" +
+                            $"{Properties.Resources.Translation_Capacity}:\t{branchLoad.TotalCoolingCapacity.ToString("0.0")} {Properties.Resources.Unit_KW} \n" +
+                            $"{Properties.Resources.Translation_HeatingCapacity}:\t{branchLoad.TotalHeatingCapacity.ToString("0.0")} {Properties.Resources.Unit_KW}\n" +
+                            $"{Properties.Resources.Translation_Address}:\t{Address.Address}"
             };
             this.ToolTip = tip;
         }

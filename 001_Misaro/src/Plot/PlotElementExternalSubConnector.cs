@@ -382,7 +382,7 @@ namespace Misaro.Plot
 			_ductContextMenuItem = new()
 			{
 				SnapsToDevicePixels = true,
-				Header = Resources.Translation_Duct,
+				Header = Properties.Resources.Translation_Duct,
 				IsEnabled = false
 			};
 
@@ -951,8 +951,8 @@ namespace Misaro.Plot
 		{
 			KPToolTip tip = new()
 			{
-				Headline = Resources.Translation_ExternalSubConnector,
-				Body = Resources.Translation_Part
+				Headline = Properties.Resources.Translation_ExternalSubConnector,
+				Body = Properties.Resources.Translation_Part
 			};
 
 			if (IsConnected)
@@ -965,28 +965,28 @@ namespace Misaro.Plot
 					case ConnectionType.ToAncestors:
 						// If the counterpart or its floor is missing, the "none" text replaces the
 						// floor name.
-						tip.Body += $"{Resources.Translation_fromFloor}: {(RemoteSubConnector is null || RemoteSubConnector.ParentFloor is null ? Resources.Translation_none : RemoteSubConnector.ParentFloor.FloorName)} " +
-							$"\n{Resources.Translation_toThisFloor}";
+						tip.Body += $"{Properties.Resources.Translation_fromFloor}: {(RemoteSubConnector is null || RemoteSubConnector.ParentFloor is null ? Properties.Resources.Translation_none : RemoteSubConnector.ParentFloor.FloorName)} " +
+							$"\n{Properties.Resources.Translation_toThisFloor}";
 						break;
 
 					case ConnectionType.Unspecified:
 					case ConnectionType.ToDescendants:
 					default:
-						tip.Body += $"{Resources.Translation_fromThisFloor} \n{Resources.Translation_toFloor}: {(RemoteSubConnector is null || RemoteSubConnector.ParentFloor is null ? Resources.Translation_none : RemoteSubConnector.ParentFloor.FloorName)}";
+						tip.Body += $"{Properties.Resources.Translation_fromThisFloor} \n{Properties.Resources.Translation_toFloor}: {(RemoteSubConnector is null || RemoteSubConnector.ParentFloor is null ? Properties.Resources.Translation_none : RemoteSubConnector.ParentFloor.FloorName)}";
 						break;
 				}
 
 				// A zero total is shown as "? ". The capacity code uses the invariant culture,
 				// while the kW values use the current culture with one decimal.
-				tip.Body += $"\n\n{Resources.Translation_AggregateCapacity}: " +
-					$"\n{Resources.Translation_CapacityCode}:\tP {(load.TotalCapacityCode == 0 ? "? " : load.TotalCapacityCode.ToString(System.Globalization.CultureInfo.InvariantCulture))} " +
-					$"\n{Resources.Translation_CoolingCapacity}:\t{(load.TotalCoolingCapacity == 0 ? "? " : load.TotalCoolingCapacity.ToString("0.0"))} {Resources.Unit_KW} " +
-					$"\n{Resources.Translation_HeatingCapacity}:\t{(load.TotalHeatingCapacity == 0 ? "? " : load.TotalHeatingCapacity.ToString("0.0"))} {Resources.Unit_KW}";
+				tip.Body += $"\n\n{Properties.Resources.Translation_AggregateCapacity}: " +
+					$"\n{Properties.Resources.Translation_CapacityCode}:\tP {(load.TotalCapacityCode == 0 ? "? " : load.TotalCapacityCode.ToString(System.Globalization.CultureInfo.InvariantCulture))} " +
+					$"\n{Properties.Resources.Translation_CoolingCapacity}:\t{(load.TotalCoolingCapacity == 0 ? "? " : load.TotalCoolingCapacity.ToString("0.0"))} {Properties.Resources.Unit_KW} " +
+					$"\n{Properties.Resources.Translation_HeatingCapacity}:\t{(load.TotalHeatingCapacity == 0 ? "? " : load.TotalHeatingCapacity.ToString("0.0"))} {Properties.Resources.Unit_KW}";
 			}
 			else
 			{
 				// Without a counterpart, no load is calculated and only a note is shown.
-				tip.Body += $"\n({Resources.Note_SubConnectorNoCounterPart})\n";
+				tip.Body += $"\n({Properties.Resources.Note_SubConnectorNoCounterPart})\n";
 			}
 
 			ToolTip = tip;

@@ -85,10 +85,10 @@ namespace Misaro.Plot
             base.InitElementComponents();
             AddTemplate("PlotShapeHydroUnit");
             ConnectionPort port;
-            PortToAncestors = port = new ConnectionPort(++_currentPortId, this) { Direction = Direction.Left };
+            PortToAncestors = port = new ConnectionPort(++_currentPortId, this, ConnectionType.ToAncestors) { Direction = Direction.Left };
             RegisterPort(port);
 
-            PortToDescendants = port = new ConnectionPort(++_currentPortId, this) { Direction = Direction.Right };
+            PortToDescendants = port = new ConnectionPort(++_currentPortId, this, ConnectionType.ToDescendants) { Direction = Direction.Right };
             RegisterPort(port);
         }
 
@@ -241,10 +241,10 @@ namespace Misaro.Plot
         {
             var toolTip = new KPToolTip();
             var load = GetBranchLoad();
-            toolTip.Headline = Resources.Translation_BCController;
-            toolTip.Body = $"{Resources.Translation_Model}:\t\t{HydroUnitProperties.FullName} \n\n{Resources.Translation_AggregateCapacity}: \n" +
-                $"{Resources.Translation_CapacityCode}:\tP {load.TotalCapacityCode} \n{Resources.Translation_Capacity}:\t{load.TotalCoolingCapacity:0.0} \n" +
-                    $"{Resources.Translation_HeatingCapacity}:\t{load.TotalHeatingCapacity:0.0} {Resources.Unit_KW}";
+            toolTip.Headline = Properties.Resources.Translation_BCController;
+            toolTip.Body = $"{Properties.Resources.Translation_Model}:\t\t{HydroUnitProperties.FullName} \n\n{Properties.Resources.Translation_AggregateCapacity}: \n" +
+                $"{Properties.Resources.Translation_CapacityCode}:\tP {load.TotalCapacityCode} \n{Properties.Resources.Translation_Capacity}:\t{load.TotalCoolingCapacity:0.0} \n" +
+                    $"{Properties.Resources.Translation_HeatingCapacity}:\t{load.TotalHeatingCapacity:0.0} {Properties.Resources.Unit_KW}";
             ToolTip = toolTip;
         }
 

@@ -546,7 +546,7 @@ namespace Misaro.Plot
 			this._capacityContextMenuItem = new MenuItem
 			{
 				SnapsToDevicePixels = true,
-				Header = Resources.Translation_Capacity,
+				Header = Properties.Resources.Translation_Capacity,
 				IsEnabled = false,
 			};
 			menuItems.Add(this._capacityContextMenuItem);
@@ -576,7 +576,7 @@ namespace Misaro.Plot
 							MenuItem menuItem = new MenuItem
 							{
 								SnapsToDevicePixels = true,
-								Header = $"{item.PipingCode}{item.Code} ({(item.HasCustomCapacity ? $"{item.MinCapacity}-{item.MaxCapacity} / {item.CapacityHeating}-{item.MaxHeatingCapacity}" : $"{item.Capacity} / {item.CapacityHeating}")} {Resources.Unit_KW})",
+								Header = $"{item.PipingCode}{item.Code} ({(item.HasCustomCapacity ? $"{item.MinCapacity}-{item.MaxCapacity} / {item.CapacityHeating}-{item.MaxHeatingCapacity}" : $"{item.Capacity} / {item.CapacityHeating}")} {Properties.Resources.Unit_KW})",
 								CommandTarget = this,
 								CommandParameter = item,
 								IsCheckable = true,
@@ -718,7 +718,7 @@ namespace Misaro.Plot
 			{
 				if (!isParentPlotElementABranchBox)
 				{
-					PointerMessage.SetMessage(Resources.Warning_MultisplitIndoorUnitMustBeConnectedToBranchBox, Resources.Title_CannotConnectPipe);
+					PointerMessage.SetMessage(Properties.Resources.Warning_MultisplitIndoorUnitMustBeConnectedToBranchBox, Properties.Resources.Title_CannotConnectPipe);
 					return false;
 				}
 			}
@@ -726,7 +726,7 @@ namespace Misaro.Plot
 			{
 				if (isParentPlotElementABranchBox)
 				{
-					PointerMessage.SetMessage(Resources.Warning_CannotConnectVRFIndoorUnitToBranchBox, Resources.Title_CannotConnectPipe);
+					PointerMessage.SetMessage(Properties.Resources.Warning_CannotConnectVRFIndoorUnitToBranchBox, Properties.Resources.Title_CannotConnectPipe);
 					return false;
 				}
 			}
@@ -1102,7 +1102,7 @@ namespace Misaro.Plot
 		protected override void OnToolTip()
 		{
 			KPToolTip resultToolTip = new ();
-			resultToolTip.Headline = Resources.Translation_IndoorUnit;
+			resultToolTip.Headline = Properties.Resources.Translation_IndoorUnit;
 			string resultBody = string.Empty;
 
 			if (this.UnitProperties != null)
@@ -1111,52 +1111,52 @@ namespace Misaro.Plot
 				// and it shows no branch load.
 				if (this.AdaptedUnit is not null)
 				{
-					resultBody += $"{Resources.Translation_Name}:\t\t{this.UnitProperties.UnitName} \n{Resources.Translation_Model}:\t\t{this.UnitProperties.ModelName} \n\nForeign Unit: \n{Resources.Translation_Name}:\t\t{this.AdaptedUnit.UnitName} \n{Resources.Translation_Model}:\t\t{this.AdaptedUnit.ModelName} \n{Resources.Translation_CapacityCode}:\tP {this.AdaptedUnit.Code} \n{Resources.Translation_CoolingCapacity}:\t{this.AdaptedUnit.Capacity.ToString("0.##")} {Resources.Unit_KW} \n{Resources.Translation_HeatingCapacity}:\t{this.AdaptedUnit.CapacityHeating.ToString("0.##")} {Resources.Unit_KW} \n\n{Resources.Translation_Labeling}:\t{this.Labeling}";
+					resultBody += $"{Properties.Resources.Translation_Name}:\t\t{this.UnitProperties.UnitName} \n{Properties.Resources.Translation_Model}:\t\t{this.UnitProperties.ModelName} \n\nForeign Unit: \n{Properties.Resources.Translation_Name}:\t\t{this.AdaptedUnit.UnitName} \n{Properties.Resources.Translation_Model}:\t\t{this.AdaptedUnit.ModelName} \n{Properties.Resources.Translation_CapacityCode}:\tP {this.AdaptedUnit.Code} \n{Properties.Resources.Translation_CoolingCapacity}:\t{this.AdaptedUnit.Capacity.ToString("0.##")} {Properties.Resources.Unit_KW} \n{Properties.Resources.Translation_HeatingCapacity}:\t{this.AdaptedUnit.CapacityHeating.ToString("0.##")} {Properties.Resources.Unit_KW} \n\n{Properties.Resources.Translation_Labeling}:\t{this.Labeling}";
 				}
 				else
 				{
 					CalculationData load = this.GetBranchLoad();
 
 					// Each corrected line is left out while its value is NaN.
-					string cooling = !double.IsNaN(load.TotalCoolingCapacityCorrected) ? $"\n{Resources.Translation_CoolingCapacityCorrected}:\t{load.TotalCoolingCapacityCorrected.ToString("0.##")} {Resources.Unit_KW}" : string.Empty;
-					string sensibleCooling = !double.IsNaN(load.TotalCoolingSensibleCapacity) ? $"\n{Resources.Translation_CoolingSensibleCapacity}:\t{load.TotalCoolingSensibleCapacity.ToString("0.##")} {Resources.Unit_KW}" : string.Empty;
-					string heating = !double.IsNaN(load.TotalHeatingCapacityCorrected) ? $"\n{Resources.Translation_HeatingCapacityCorrected}:\t{load.TotalHeatingCapacityCorrected.ToString("0.##")} {Resources.Unit_KW}" : string.Empty;
-					resultBody += $"{Resources.Translation_Name}:\t\t\t{this.UnitProperties.UnitName} \n{Resources.Translation_Model}:\t\t\t{this.UnitProperties.ModelName} \n{Resources.Translation_CapacityCode}:\t\t{this.UnitProperties.PipingCode} {this.UnitProperties.Code} \n\n{Resources.Translation_CoolingCapacity}:\t\t{load.TotalCoolingCapacity.ToString("0.##")} {Resources.Unit_KW}{cooling}{sensibleCooling}\n\n{Resources.Translation_HeatingCapacity}:\t\t{load.TotalHeatingCapacity.ToString("0.##")} {Resources.Unit_KW}{heating}{(this.UnitProperties.PipeSystemType == PipeSystemType.Water ? $"\nWassermenge:\t\t{this.UnitProperties.WaterAmount} l" : string.Empty)}\n\n{Resources.Translation_Labeling}:\t\t{this.Labeling}";
+					string cooling = !double.IsNaN(load.TotalCoolingCapacityCorrected) ? $"\n{Properties.Resources.Translation_CoolingCapacityCorrected}:\t{load.TotalCoolingCapacityCorrected.ToString("0.##")} {Properties.Resources.Unit_KW}" : string.Empty;
+					string sensibleCooling = !double.IsNaN(load.TotalCoolingSensibleCapacity) ? $"\n{Properties.Resources.Translation_CoolingSensibleCapacity}:\t{load.TotalCoolingSensibleCapacity.ToString("0.##")} {Properties.Resources.Unit_KW}" : string.Empty;
+					string heating = !double.IsNaN(load.TotalHeatingCapacityCorrected) ? $"\n{Properties.Resources.Translation_HeatingCapacityCorrected}:\t{load.TotalHeatingCapacityCorrected.ToString("0.##")} {Properties.Resources.Unit_KW}" : string.Empty;
+					resultBody += $"{Properties.Resources.Translation_Name}:\t\t\t{this.UnitProperties.UnitName} \n{Properties.Resources.Translation_Model}:\t\t\t{this.UnitProperties.ModelName} \n{Properties.Resources.Translation_CapacityCode}:\t\t{this.UnitProperties.PipingCode} {this.UnitProperties.Code} \n\n{Properties.Resources.Translation_CoolingCapacity}:\t\t{load.TotalCoolingCapacity.ToString("0.##")} {Properties.Resources.Unit_KW}{cooling}{sensibleCooling}\n\n{Properties.Resources.Translation_HeatingCapacity}:\t\t{load.TotalHeatingCapacity.ToString("0.##")} {Properties.Resources.Unit_KW}{heating}{(this.UnitProperties.PipeSystemType == PipeSystemType.Water ? $"\nWassermenge:\t\t{this.UnitProperties.WaterAmount} l" : string.Empty)}\n\n{Properties.Resources.Translation_Labeling}:\t\t{this.Labeling}";
 				}
 			}
 
 			// show addresses
 			if (this.Address != null)
 			{
-				resultBody += $"\n{Resources.Translation_Address}:\t\t\t{this.Address.Address}";
+				resultBody += $"\n{Properties.Resources.Translation_Address}:\t\t\t{this.Address.Address}";
 			}
 
 			// M-Net Punkte
-			resultBody += $"\n{Resources.Translation_MNetPoints}:\t\t{this.MNetPoints}";
+			resultBody += $"\n{Properties.Resources.Translation_MNetPoints}:\t\t{this.MNetPoints}";
 
 			if (this.RC is not null)
 			{
 				var group = this.RC.Group;
 				var rcData = this.RC.RCData;
-				resultBody += $"\n\n{Resources.Translation_DeviceRemoteControl} \n{Resources.Translation_OwnRemoteControl}:\t\t";
+				resultBody += $"\n\n{Properties.Resources.Translation_DeviceRemoteControl} \n{Properties.Resources.Translation_OwnRemoteControl}:\t\t";
 				if (rcData is not null)
 				{
 					resultBody += $"{rcData.RCName} \n";
 					if (group != 0)
 					{
-						resultBody += $"{Resources.Translation_Group}:\t\t\t{group}";
+						resultBody += $"{Properties.Resources.Translation_Group}:\t\t\t{group}";
 					}
 					else
 					{
-						resultBody += $"{Resources.Translation_Group}:\t\t\t{Resources.Translation_none} !";
+						resultBody += $"{Properties.Resources.Translation_Group}:\t\t\t{Properties.Resources.Translation_none} !";
 					}
 				}
 				else
 				{
-					resultBody += $"{Resources.Translation_none} \n";
+					resultBody += $"{Properties.Resources.Translation_none} \n";
 					if (group != 0)
 					{
-						resultBody += $"{Resources.Translation_Group}:\t\t\t{group}";
+						resultBody += $"{Properties.Resources.Translation_Group}:\t\t\t{group}";
 					}
 				}
 			}

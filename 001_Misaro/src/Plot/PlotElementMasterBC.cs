@@ -265,7 +265,7 @@ namespace Misaro.Plot
             if (connectedPort == PortToSlave && connectedPort.HasConnection && !(connectedPort.RemoteElement is PlotElementSlaveBC))
             {
                 connectedPort.Connection.AddDependentConnection(connectedPort.RemotePort, PortToAncestors, new SimplePlotConnector() { PipeSystemType = PipeSystemType.Refrigerant }, false, null, ElementUid);
-                if (!connectedPort.Connection.ConstructConnector(true)) return;
+                connectedPort.Connection.ConstructConnector(true);
             }
         }
 

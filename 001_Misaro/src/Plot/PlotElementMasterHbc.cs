@@ -50,7 +50,7 @@ namespace Misaro.Plot
 
 		public override void InitElementComponents()
 		{
-			this._labelText = Resources.Abbreviation_MasterHBCController;
+			this._labelText = Properties.Resources.Abbreviation_MasterHBCController;
 
 			base.InitElementComponents();
 
@@ -267,7 +267,7 @@ namespace Misaro.Plot
 				// Slave Zweig muss gültig sein
 				if (this.PortToSlave.RemoteElement.GetBranchLoad().TotalCapacityCode > MAX_CAPACITY_CODE_ON_SLAVE)
 				{
-					Tracer.AddMessage(string.Format(Resources.Error_MaxCapacityOfIndoorUnitsOnSlaveHbc, MAX_CAPACITY_CODE_ON_SLAVE), TracingCategories.Error);
+					Tracer.AddMessage(string.Format(Properties.Resources.Error_MaxCapacityOfIndoorUnitsOnSlaveHbc, MAX_CAPACITY_CODE_ON_SLAVE), TracingCategories.Error);
 					return false;
 				}
 
@@ -278,7 +278,7 @@ namespace Misaro.Plot
 			}
 			else
 			{
-				Tracer.AddMessage(Resources.Warning_MasterWithoutSlave, TracingCategories.Warning);
+				Tracer.AddMessage(Properties.Resources.Warning_MasterWithoutSlave, TracingCategories.Warning);
 			}
 
 			var blockLoadRight = 0u;
@@ -319,7 +319,7 @@ namespace Misaro.Plot
 			{
 				// max capacity of right pump is exceeded
 				var portRangeText = this._portsToIndoorUnits.Count > 8 ? "1-4 / 9-12" : "1-4";
-				Tracer.AddMessage(string.Format(Resources.Error_CapacityOfIndoorUnitsOnMasterHbcPortBlockExceeded, portRangeText, MAX_CAPACITY_CODE_ON_INDOOR_PORTS_PER_PUMP), TracingCategories.Error);
+				Tracer.AddMessage(string.Format(Properties.Resources.Error_CapacityOfIndoorUnitsOnMasterHbcPortBlockExceeded, portRangeText, MAX_CAPACITY_CODE_ON_INDOOR_PORTS_PER_PUMP), TracingCategories.Error);
 				return false;
 			}
 
@@ -327,7 +327,7 @@ namespace Misaro.Plot
 			{
 				// max capacity of left pump is exceeded
 				var portRangeText = this._portsToIndoorUnits.Count > 8 ? "5-8 / 13-16" : "5-8";
-				Tracer.AddMessage(string.Format(Resources.Error_CapacityOfIndoorUnitsOnMasterHbcPortBlockExceeded, portRangeText, MAX_CAPACITY_CODE_ON_INDOOR_PORTS_PER_PUMP), TracingCategories.Error);
+				Tracer.AddMessage(string.Format(Properties.Resources.Error_CapacityOfIndoorUnitsOnMasterHbcPortBlockExceeded, portRangeText, MAX_CAPACITY_CODE_ON_INDOOR_PORTS_PER_PUMP), TracingCategories.Error);
 				return false;
 			}
 
@@ -340,7 +340,7 @@ namespace Misaro.Plot
 
 			if (sumLineLoad > MAX_CAPACITY_CODE_ON_MASTER)
 			{
-				Tracer.AddMessage(string.Format(Resources.Error_MaxCapacityOfIndoorUnitsOnMasterHbc, MAX_CAPACITY_CODE_ON_MASTER), TracingCategories.Error);
+				Tracer.AddMessage(string.Format(Properties.Resources.Error_MaxCapacityOfIndoorUnitsOnMasterHbc, MAX_CAPACITY_CODE_ON_MASTER), TracingCategories.Error);
 				return false;
 			}
 
@@ -390,7 +390,7 @@ namespace Misaro.Plot
 				// Every pipe in the branch, plus the port's own connection, is sized from the
 				// branch total. Up to 50 gives DiameterSet(20) and anything above gives 32, so 50
 				// -> 20 and 51 -> 32.
-				var diamSet = totalLoad.TotalCapacityCode <= 50 ? new DiameterSet(20) : new DiameterSet(32);
+				var diamSet = totalLoad.TotalCapacityCode <= 50 ? new DiameterSet(20, -1, -1) : new DiameterSet(32, -1, -1);
 				// connected IndoorUnit pipes
 				var pipes = totalLoad.Pipes;
 
@@ -443,7 +443,7 @@ namespace Misaro.Plot
 						connPanel.ShowLength = false;
 						connPanel.ShowBends = false;
 						connPanel.IsEditable = false;
-						connPanel.DisplayDiameters(DiameterLiquidSize: 16);
+						connPanel.DisplayDiameters(diameterGas: -1, diameterLiquid: 16);
 
 						this.PortToAncestors.Connection.AddDependentConnection(
 							this.PortToAncestors,
@@ -545,7 +545,7 @@ namespace Misaro.Plot
 			if (this.ToolTip is KPToolTip kpToolTip)
 			{
 				kpToolTip.Body += $"\n\nWassermenge:\t\t{this.BCProperties.WaterAmount} l";
-				kpToolTip.Headline = Resources.Translation_MasterHBC;
+				kpToolTip.Headline = Properties.Resources.Translation_MasterHBC;
 			}
 		}
 

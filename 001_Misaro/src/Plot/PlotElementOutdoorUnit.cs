@@ -568,7 +568,7 @@ namespace Misaro.Plot
 			var possibleModels = UnitDataProvider.GetOutdoorUnitModelsForSeriesAndTotalIndoorUnitsCapacity(
 				UnitProperties.Series,
 				prelements.GetBranchLoad(),
-				customCapacityMultiplier: CustomCapacityMultiplier,
+				considerLowerLimits: false, capacityMultiplier: CustomCapacityMultiplier, currentOnly: true,
 				efficiency: UnitProperties?.Efficiency)
 										 .Where(m => m.ModelName == UnitProperties.ModelName).ToList();
 
@@ -1317,7 +1317,7 @@ namespace Misaro.Plot
 						if (sumPipeBeforeBranchBox > dataS.IncreaseDiameterPipeLengthBeforeBranchBoxes)
 						{
 							return new DiameterSet(
-								PipeData.GetNextIncreasedDiameterSize(PipeTypes.Liquid, dataS.GetDiameterLiquid()), 
+								PipeData.GetNextIncreasedDiameterSize(PipeTypes.Liquid, dataS.GetDiameterLiquid(null)), 
 								UnitProperties.GetDiameterGas(null), 
 								-1
 							);
@@ -1333,7 +1333,7 @@ namespace Misaro.Plot
 					}
 
 					return new DiameterSet(
-						PipeData.GetNextIncreasedDiameterSize(PipeTypes.Liquid, dataS.GetDiameterLiquid()), 
+						PipeData.GetNextIncreasedDiameterSize(PipeTypes.Liquid, dataS.GetDiameterLiquid(null)), 
 						UnitProperties.GetDiameterGas(null), 
 						-1
 					);
@@ -1350,7 +1350,7 @@ namespace Misaro.Plot
 					}
 
 					return new DiameterSet( 
-						PipeData.GetNextIncreasedDiameterSize(PipeTypes.Liquid, dataY.GetDiameterLiquid()), 
+						PipeData.GetNextIncreasedDiameterSize(PipeTypes.Liquid, dataY.GetDiameterLiquid(null)), 
 						UnitProperties.GetDiameterGas(null), 
 						-1
 					);

@@ -355,7 +355,7 @@ namespace Misaro.Plot
             var rootPort = GetPortToRoot();
             if (rootPort == null)
             {
-                Tracer.AddMessage(Resources.Error_TPieceWithoutRoot, TracingCategories.Error);
+                Tracer.AddMessage(Properties.Resources.Error_TPieceWithoutRoot, TracingCategories.Error);
                 return false;
             }
 
@@ -372,7 +372,7 @@ namespace Misaro.Plot
             }
             if (count < Ports.Count)
             {
-                Tracer.AddMessage(Resources.Error_TPieceWithUnconnectedPorts, TracingCategories.Error);
+                Tracer.AddMessage(Properties.Resources.Error_TPieceWithUnconnectedPorts, TracingCategories.Error);
                 return false;
             }
             return true;
@@ -677,10 +677,8 @@ namespace Misaro.Plot
             List<PlotConnector> connections = Ports.Where((p) => p.Connection != null).Select((p) => p.Connection).ToList();
             if (!connections.Any())
             {
-                // With no pipes, an Unknown type stays Unknown and any other type falls back to
-                // Refrigerant.
-                if (PipeSystemType != PipeSystemType.Unknown)
-                    PipeSystemType = PipeSystemType.Refrigerant;
+                // With no pipes, the type falls back to Refrigerant.
+                PipeSystemType = PipeSystemType.Refrigerant;
                 return;
             }
             List<PipeSystemType> types = connections.Select((c) => c.PipeSystemType).Distinct().ToList();
@@ -709,16 +707,16 @@ namespace Misaro.Plot
             CalculationData cd = GetBranchLoad();
             // Corrected and sensible values are listed only when they have been calculated (not
             // NaN).
-            string corr1 = !double.IsNaN(cd.TotalCoolingCapacityCorrected) ?  $"\n{Resources.Translation_CoolingCapacityCorrected}:\t{cd.TotalCoolingCapacityCorrected.ToString("0.##")} {Resources.Unit_KW}" : "" ;
-            string corr2 = !double.IsNaN(cd.TotalCoolingSensibleCapacity) ?  $"\n{Resources.Translation_CoolingSensibleCapacity}:\t{cd.TotalCoolingSensibleCapacity.ToString("0.##")} {Resources.Unit_KW}" : "" ;
-            string corr3 = !double.IsNaN(cd.TotalHeatingCapacityCorrected) ?  $"\n{Resources.Translation_HeatingCapacityCorrected}:\t{cd.TotalHeatingCapacityCorrected.ToString("0.##")} {Resources.Unit_KW}" : "" ;
-            tooltip.Headline = Resources.Translation_TPiece;
+            string corr1 = !double.IsNaN(cd.TotalCoolingCapacityCorrected) ?  $"\n{Properties.Resources.Translation_CoolingCapacityCorrected}:\t{cd.TotalCoolingCapacityCorrected.ToString("0.##")} {Properties.Resources.Unit_KW}" : "" ;
+            string corr2 = !double.IsNaN(cd.TotalCoolingSensibleCapacity) ?  $"\n{Properties.Resources.Translation_CoolingSensibleCapacity}:\t{cd.TotalCoolingSensibleCapacity.ToString("0.##")} {Properties.Resources.Unit_KW}" : "" ;
+            string corr3 = !double.IsNaN(cd.TotalHeatingCapacityCorrected) ?  $"\n{Properties.Resources.Translation_HeatingCapacityCorrected}:\t{cd.TotalHeatingCapacityCorrected.ToString("0.##")} {Properties.Resources.Unit_KW}" : "" ;
+            tooltip.Headline = Properties.Resources.Translation_TPiece;
             // A "?" stands for a capacity code of 0 or a capacity below 0.1. The code is formatted
             // culture-independent, while the capacities use the current culture.
-            string text = $"{Resources.Translation_AggregateCapacity}: " +
-                          $"\n{Resources.Translation_CapacityCode}:\t\tP {(cd.TotalCapacityCode == 0 ? "? " : cd.TotalCapacityCode.ToString(CultureInfo.InvariantCulture))} " +
-                          $"\n{Resources.Translation_CoolingCapacity}:\t\t{(cd.TotalCoolingCapacity < 0.1 ? "? " : cd.TotalCoolingCapacity.ToString("0.##"))} {Resources.Unit_KW}{corr1}{corr2}" +
-                          $"\n{Resources.Translation_HeatingCapacity}:\t\t{(cd.TotalHeatingCapacity < 0.1 ? "? " : cd.TotalHeatingCapacity.ToString("0.##"))} {Resources.Unit_KW}{corr3}";
+            string text = $"{Properties.Resources.Translation_AggregateCapacity}: " +
+                          $"\n{Properties.Resources.Translation_CapacityCode}:\t\tP {(cd.TotalCapacityCode == 0 ? "? " : cd.TotalCapacityCode.ToString(CultureInfo.InvariantCulture))} " +
+                          $"\n{Properties.Resources.Translation_CoolingCapacity}:\t\t{(cd.TotalCoolingCapacity < 0.1 ? "? " : cd.TotalCoolingCapacity.ToString("0.##"))} {Properties.Resources.Unit_KW}{corr1}{corr2}" +
+                          $"\n{Properties.Resources.Translation_HeatingCapacity}:\t\t{(cd.TotalHeatingCapacity < 0.1 ? "? " : cd.TotalHeatingCapacity.ToString("0.##"))} {Properties.Resources.Unit_KW}{corr3}";
             tooltip.Body = text;
 
             ToolTip = tooltip;

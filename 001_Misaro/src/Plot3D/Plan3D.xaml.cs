@@ -348,7 +348,7 @@ namespace Misaro.Plot3D
         // horizontal, otherwise along -Z. With Floor3DWidth 800, the second one sits at X = 1620.
         if (floorsWithoutLevelDistanceCount != 0)
         {
-          if (_floorAlignment == FloorAlignments3D.Horizontal)
+          if (_floorAlignment == FloorAlignments3D.Aside)
             currOffsetX = floorsWithoutLevelDistanceCount * (Properties.Settings.Default.Floor3DWidth +zoomInOCamera);
           else
             currOffsetZ -= floorsWithoutLevelDistanceCount * (Properties.Settings.Default.Floor3DDepth +zoomInOCamera);

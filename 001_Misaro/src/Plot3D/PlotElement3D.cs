@@ -437,7 +437,7 @@ namespace Misaro.Plot3D
             // Unknown types get a plain grey box. Every other type uses the template named after
             // the enum value, for example "mgIndoorUnit_" plus the value's name. A missing
             // template draws nothing.
-            if(ut == IndoorUnitTypes.Unknown)
+            if(ut == IndoorUnitTypes.Undetermined)
             {
                 drawBox();
                 return;

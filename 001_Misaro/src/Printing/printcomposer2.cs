@@ -470,7 +470,7 @@ namespace Misaro.Printing
         /// Starts a new job on every call, on an A4 landscape page. CreateVisuals must run first,
         /// because showing the window and converting both use the job it fills.
         /// </summary>
-        public void PrintFloors()
+        public MisaroPrintJob CreatePrintJob()
         {
             _printJob = new MisaroPrintJob(new PrintPageProperties()
             {
@@ -483,7 +483,15 @@ namespace Misaro.Printing
 
             CreateVisuals();
             _printJob.Win.Show();
+            return _printJob;
+        }
 
+        /// <summary>
+        /// Test print: builds the job and writes it to debug_print.pdf.
+        /// </summary>
+        public void PrintFloors()
+        {
+            CreatePrintJob();
             ConvertVisualsToPdf();
         }
     }

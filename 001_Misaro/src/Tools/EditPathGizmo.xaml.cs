@@ -10,8 +10,6 @@ using Misaro.Annotations;
 using Misaro.Core;
 using Misaro.Plot;
 using Misaro.Utils;
-using BelmeVan.DataStructures;
-using BelmeVan.MVVM;
 using BelmeVan.Utils;
 using Point = System.Windows.Point;
 using Vector = System.Windows.Vector;

@@ -50,7 +50,7 @@ namespace Misaro.Tools
             if (Mouse.Captured != null && this.DataContext is PipeControlSegmentViewModel s)
             {
                 // In Edit mode a release without a drag raises Removed for the segment.
-                if (s.EditMode == ConnectorEditMode.Edit)
+                if (s.EditMode == ConnectorEditMode.Default)
                 {
                     Mouse.Captured?.ReleaseMouseCapture();
                     if (_isDragStarted)

@@ -1,5 +1,4 @@
 using Misaro.Plot;
-using Misaro.Util;
 using System.Windows;
 
 namespace Misaro.TreePlan

@@ -1,10 +1,6 @@
 using Misaro.Data;
 using Misaro.Dialogs;
 using Misaro.Plot;
-using Misaro.Util;
-using SX.WPF;
-using SX.WPF.Controls;
-using SX.WPF.Util;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;

@@ -9,17 +9,11 @@ using System.Windows.Media;
 using System.Windows.Input;
 using System.Xml.Linq;
 
-using SxInput;
-
 using Misaro;
 using Misaro.Core;
-using Misaro.Core.Collections;
 using Misaro.Utils;
 using Misaro.Floorplan.StructuralElements;
 using Misaro.Floorplan;
-using Misaro.Geometrics;
-using Misaro.Drawings;
-using Misaro.Floorplan.Tools.Undo;
 
 namespace Misaro.Floorplan.Tools
 {

@@ -5,14 +5,11 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using Misaro.Core;
 using Misaro.Data;
-using Misaro.Enums;
 using Misaro.Floorplan;
 using Misaro.Floorplan.StructuralElements;
-using Misaro.Materials;
 using Misaro.Properties;
 using Misaro.Utils;
 using BelmeVan;
-using BelmeVan.Data;
 using BelmeVan.Forms;
 
 namespace Misaro.Floorplan.Tools
@@ -153,7 +150,7 @@ namespace Misaro.Floorplan.Tools
             }
             foreach (var d in DuctDrawing.AllDuctDrawings) {
                 if (!DuctData.Ducts.Contains(d.Duct)) {
-                    d.ParentFootPrint.RemoveDrawing(d);
+                    d.ParentFootPrint.RemoveDrawing(d, true);
                 }
             }
         }

@@ -6,7 +6,6 @@ using System.Windows.Input;
 using System.Windows.Shapes;
 using Misaro.Utils;
 using BelmeVan;
-using BelmeVan.Data;
 using BelmeVan.Forms;
 using BelmeVan.Collections;
 using Misaro.Floorplan.StructuralElements;
@@ -489,7 +488,7 @@ namespace Misaro.Floorplan.Tools
                         // it is removed fully. Otherwise false is passed, and the control layer is
                         // cleaned once after the loop.
                         if (FPDrawing.GetDrawingsByControlPoints(d.ControlPoints).Count() == 1)
-                            CurrentFootPrint.RemoveDrawing(d);
+                            CurrentFootPrint.RemoveDrawing(d, true);
                         else
                             CurrentFootPrint.RemoveDrawing(d, false);
                     }

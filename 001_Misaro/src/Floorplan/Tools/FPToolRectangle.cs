@@ -6,10 +6,8 @@ using System.Windows.Input;
 using System.Windows.Shapes;
 using Misaro.Utils;
 using BelmeVan;
-using BelmeVan.Data;
 using BelmeVan.Collections;
 using Misaro.Data;
-using Misaro.Enums;
 using System.Windows.Controls;   
 
 namespace Misaro.Floorplan.Tools

@@ -6,8 +6,6 @@ using System.Windows;
 using System.Xml;
 
 using Misaro.Data;
-using Misaro.PluginManagement;
-using MsgBoxHelper;
 
 namespace Misaro.G50.Data
 {

@@ -127,7 +127,7 @@ namespace Misaro.Plot.Wrapper
             SelectableCollection<IndoorUnitTypes> unitTypes = new SelectableCollection<IndoorUnitTypes>();
             foreach (IndoorUnitTypes type in System.Enum.GetValues(typeof(IndoorUnitTypes)).Cast<IndoorUnitTypes>())
             {
-                if (type != IndoorUnitTypes.Undefined)
+                if (type != IndoorUnitTypes.Undetermined)
                 {
                     unitTypes.Add(type);
                 }
@@ -326,11 +326,11 @@ iu.Series == LesSeries.M || iu.Series == LesSeries.MrSlim)
             // piping code are offered.
             var filteredUnits = Unit.UnitProperties.PipingCode == "WL" ||
                                 Unit.UnitProperties.PipingCode == "WP"
-                                    ? UnitDataProvider.GetIndoorUnits(selectedUnit.UnitName, includeRemoved: true)
+                                    ? UnitDataProvider.GetIndoorUnits(selectedUnit.UnitName, availableOnly: false)
                                                     .Where(iu => iu.PipeSystemType == Unit.UnitProperties.PipeSystemType &&
                                                                 (iu.PipingCode == "WL" ||
                                                                 iu.PipingCode == "WP"))
-                                    : UnitDataProvider.GetIndoorUnits(selectedUnit.UnitName, includeRemoved: true)
+                                    : UnitDataProvider.GetIndoorUnits(selectedUnit.UnitName, availableOnly: false)
                                                     .Where(iu => iu.PipeSystemType == Unit.UnitProperties.PipeSystemType &&
                                                                 iu.PipingCode == selectedUnit.PipingCode);
             foreach (IndoorUnitData iu in filteredUnits)
@@ -392,7 +392,7 @@ iu.Series == LesSeries.M || iu.Series == LesSeries.MrSlim)
                 return;
             }
 
-            foreach (IndoorUnitData properties in UnitDataProvider.GetIndoorUnits(model.UnitName, model.ModelName, model.PipeSystemType, model.PipingCode, includeRemoved: true))
+            foreach (IndoorUnitData properties in UnitDataProvider.GetIndoorUnits(model.UnitName, model.ModelName, model.PipeSystemType, model.PipingCode, availableOnly: false))
             {
                 if (PlanValidator.CanPlaceIndoorUnitInFloor(Unit.Cycle, Unit.ParentFloor, properties, false))
                 {
@@ -573,7 +573,7 @@ iu.Series == LesSeries.M || iu.Series == LesSeries.MrSlim)
 
             SelectableCollection<IndoorUnitData> tmpAdaptedUnits = new SelectableCollection<IndoorUnitData>();
 
-            foreach (IndoorUnitData properties in UnitDataProvider.GetIndoorUnits(foreignUnit.UnitName, foreignUnit.ModelName, foreignUnit.PipeSystemType, foreignUnit.PipingCode, includeRemoved: true))
+            foreach (IndoorUnitData properties in UnitDataProvider.GetIndoorUnits(foreignUnit.UnitName, foreignUnit.ModelName, foreignUnit.PipeSystemType, foreignUnit.PipingCode, availableOnly: false))
             {
                 // Only capacities listed in the selected model's ForeignUnits are offered.
                 if (model.ForeignUnits.Contains(properties))

@@ -1,0 +1,27 @@
+using Misaro.Plot;
+
+namespace Misaro.TreePlan
+{
+    /// <summary>
+    /// Tree node of a T-piece. One outlet continues the line through the side port, the other
+    /// branches off at the bottom.
+    /// </summary>
+    public class BranchTreeItemViewModel : PlanTreeItemViewModelBase
+    {
+        public BranchTreeItemViewModel(PlotElementTPiece peTPiece) : base(peTPiece)
+        {
+        }
+
+        public PlotElementTPiece PlotElementTPiece => PlotElement as PlotElementTPiece;
+
+        public override bool HasSidePort => true;
+
+        /// <summary>
+        /// The T-piece's device name; null for third-party T-pieces, which have no data set.
+        /// </summary>
+        protected override string GetName()
+        {
+            return PlotElementTPiece?.GetUnitProperties()?.DeviceName;
+        }
+    }
+}

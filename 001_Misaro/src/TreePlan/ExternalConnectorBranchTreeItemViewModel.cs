@@ -1,0 +1,35 @@
+using Misaro.Data.Helpers;
+using Misaro.Plot;
+
+namespace Misaro.TreePlan
+{
+    /// <summary>
+    /// Tree node of an external connector that joins floors like a T-piece. It shows the T-piece
+    /// pair the connector forms, so it has a side port like a T-piece.
+    /// </summary>
+    public class ExternalConnectorBranchTreeItemViewModel : PlanTreeItemViewModelBase
+    {
+        public ExternalConnectorBranchTreeItemViewModel(PlotElementExternalConnector peExternalConnector, TPieceSet tPieces)
+            : base(peExternalConnector)
+        {
+            TPieces = tPieces;
+        }
+
+        public PlotElementExternalConnector PlotElementExternalConnector => PlotElement as PlotElementExternalConnector;
+
+        /// <summary>
+        /// The liquid and gas T-pieces, as taken when the node was created.
+        /// </summary>
+        public TPieceSet TPieces { get; }
+
+        public override bool HasSidePort => true;
+
+        /// <summary>
+        /// The device name of the T-pieces; null for an empty set.
+        /// </summary>
+        protected override string GetName()
+        {
+            return TPieces.IsEmpty ? null : TPieces.Data?.DeviceName;
+        }
+    }
+}
