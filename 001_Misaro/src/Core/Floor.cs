@@ -18,6 +18,7 @@ using Misaro.Tools;
 using Misaro.Utils;
 using Misaro.Annotations;
 using BelmeVan.Utils;
+using BelmeVan.Imaging;
 using System.IO;
 using Misaro.Tracing;
 using BelmeVan.Forms;

@@ -68,9 +68,12 @@ namespace Misaro.Printing
 
             if (checkBoxOverview.IsChecked == true)
             {
-                // The overview is paginated on the same page size as the floor pages.
-                DocumentPaginator paginator = ((IDocumentPaginatorSource)new PrintOverview().Document).DocumentPaginator;
+                // The overview is paginated on the same page size as the floor pages, in one
+                // column across the page.
+                FlowDocument overview = new PrintOverview().Document;
+                DocumentPaginator paginator = ((IDocumentPaginatorSource)overview).DocumentPaginator;
                 paginator.PageSize = new PrintPageProperties { PageSizeInch = new Size(11.692, 8.267) }.PageSize;
+                overview.ColumnWidth = paginator.PageSize.Width;
                 paginator.ComputePageCount();
                 for (int i = 0; i < paginator.PageCount; i++)
                 {

@@ -1,4 +1,4 @@
-using System.IO;
+using System.Collections.Generic;
 
 namespace Misaro.Utils
 {
@@ -8,8 +8,14 @@ namespace Misaro.Utils
     public static class FileHelper
     {
         /// <summary>
-        /// Replaces every character that a file name must not hold (e.g. \ / : * ? " &lt; &gt; |)
-        /// by <paramref name="replacement"/>.
+        /// The characters Windows does not allow in a file name: control characters and
+        /// " &lt; &gt; | : * ? \ /. Fixed here, so that names come out alike on every system.
+        /// </summary>
+        private static readonly char[] _invalidFilenameChars = GetInvalidFilenameChars();
+
+        /// <summary>
+        /// Replaces every character that a file name must not hold by
+        /// <paramref name="replacement"/>, e.g. "Büro 1/2" with '0' gives "Büro 102".
         /// </summary>
         public static string MakeValidFilename(string filename, char replacement)
         {
@@ -18,11 +24,21 @@ namespace Misaro.Utils
                 return string.Empty;
             }
 
-            foreach (char c in Path.GetInvalidFileNameChars())
+            foreach (char c in _invalidFilenameChars)
             {
                 filename = filename.Replace(c, replacement);
             }
             return filename;
+        }
+
+        private static char[] GetInvalidFilenameChars()
+        {
+            var chars = new List<char> { '"', '<', '>', '|', ':', '*', '?', '\\', '/' };
+            for (char c = '\0'; c < ' '; c++)
+            {
+                chars.Add(c);
+            }
+            return chars.ToArray();
         }
     }
 }

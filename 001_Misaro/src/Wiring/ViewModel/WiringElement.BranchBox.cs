@@ -1,6 +1,5 @@
 using Misaro.Data;
 using Misaro.Plot;
-using Misaro.View;
 
 namespace Misaro.Wiring.ViewModel
 {

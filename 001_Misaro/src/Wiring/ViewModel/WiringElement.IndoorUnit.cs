@@ -1,6 +1,5 @@
 using Misaro.Data;
 using Misaro.Plot;
-using Misaro.View;
 using System;
 using System.Collections.Specialized;
 using System.Linq;

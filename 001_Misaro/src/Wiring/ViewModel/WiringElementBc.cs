@@ -1,7 +1,5 @@
-using Misaro.Converters;
 using Misaro.Data;
 using Misaro.Plot;
-using Misaro.View;
 using System.Windows;
 
 namespace Misaro.Wiring.ViewModel
