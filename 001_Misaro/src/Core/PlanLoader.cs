@@ -2009,7 +2009,7 @@ namespace Misaro.Core
 
 					if(parentBus != null)
                     {
-						if ( SxInt32.TryParseInvariant( parentBus, out int parentBusId ) ) {
+						if ( parentBus.TryParseInvariant( out int parentBusId ) ) {
 							systemRc.ParentBusId = parentBusId;
 						}
                     }
@@ -2124,7 +2124,7 @@ namespace Misaro.Core
 			int pairingId = 1;
 			string prId = xmlElm?.Attributes?["PairingId"]?.Value;
 			// A missing or unparseable pairing id falls back to 1.
-			if ( prId == null || !SxInt32.TryParseInvariant( prId, out pairingId ) ) {
+			if ( prId == null || !prId.TryParseInvariant( out pairingId ) ) {
 				pairingId = 1;
 			}
 
