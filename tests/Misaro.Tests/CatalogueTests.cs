@@ -196,16 +196,10 @@ namespace Misaro.Tests
             }
 
             var errors = new List<string>();
-            ((XmlElement)doc.SelectSingleNode("//*[@id='R2_AUR_200']")).SetAttribute("slaveBCs", "VBK-U8,NOPE");
-            ((XmlElement)doc.SelectSingleNode("//*[@id='Y_AUH_300']")).SetAttribute("hydroUnit", "HY-300");
-            ((XmlElement)doc.SelectSingleNode("//*[@id='S_AUS_140']")).SetAttribute("productCode", "60010");
-            ((XmlElement)doc.SelectSingleNode("//Unit[@name='MW']")).SetAttribute("outdoorUnits", "S_AUS_300..400,Y_AUY_200");
-            ((XmlElement)doc.SelectSingleNode("//Unit[@name='MK']")).SetAttribute("unitType", "Ceiling5");
-            ((XmlElement)doc.SelectSingleNode("//*[@productCode='900002']")).SetAttribute("isAccessoryOf", "700101,799999");
-            foreach (XmlNode n in doc.SelectNodes("//Unit[@name='R2']/Model/Capacity[@code!='200']")) n.ParentNode.RemoveChild(n);
             XmlElement[] All(string xpath) => doc.SelectNodes(xpath).Cast<XmlElement>().ToArray();
             HashSet<string> Values(string xpath, string attribute) =>
                 new HashSet<string>(All(xpath).Where(e => e.HasAttribute(attribute)).Select(e => e.GetAttribute(attribute)));
+            string Label(XmlElement e) => e.HasAttribute("name") ? e.GetAttribute("name") : e.GetAttribute("id");
             bool IsUInt(string s) => uint.TryParse(s, NumberStyles.None, CultureInfo.InvariantCulture, out _);
             bool IsNumber(string s) => double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out _);
             void Required(string xpath, string attribute, Func<string, bool> valid)
@@ -213,7 +207,7 @@ namespace Misaro.Tests
                 foreach (XmlElement e in All(xpath))
                 {
                     if (!e.HasAttribute(attribute) || !valid(e.GetAttribute(attribute)))
-                        errors.Add($"{e.Name} '{e.GetAttribute("name")}': {attribute}='{e.GetAttribute(attribute)}'");
+                        errors.Add($"{e.Name} '{Label(e)}': {attribute}='{e.GetAttribute(attribute)}'");
                 }
             }
             void References(string xpath, string attribute, HashSet<string> targets, params string[] allowed)
@@ -226,7 +220,7 @@ namespace Misaro.Tests
                     foreach (string reference in value.Split(','))
                     {
                         if (!targets.Contains(reference))
-                            errors.Add($"{e.Name} '{e.GetAttribute("name")}': {attribute} names unknown '{reference}'");
+                            errors.Add($"{e.Name} '{Label(e)}': {attribute} names unknown '{reference}'");
                     }
                 }
             }
@@ -314,7 +308,7 @@ namespace Misaro.Tests
                     errors.Add($"series {series} has fewer than two capacities");
             }
 
-            Assert.True(false, string.Join("\n", errors));
+            Assert.Empty(errors);
         }
 
         /// <summary>
