@@ -15,6 +15,7 @@ namespace Misaro.Tests
     /// run under Mono; DuctData takes the same UidHelper path and does load. The backup naming
     /// (FileHelper through BackupManager/BackupFileItem) is covered in PlanFileTests.
     /// </summary>
+    [Collection("DuctData")]
     public class FoundationTests
     {
         [Fact]

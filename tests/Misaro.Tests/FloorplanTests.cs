@@ -1,0 +1,168 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Threading;
+using System.Windows;
+using Misaro.CoolingLoad;
+using Misaro.Core;
+using Misaro.Data;
+using Xunit;
+
+namespace Misaro.Tests
+{
+    /// <summary>
+    /// Issue 5, the room plan: the parts of its path that load under Mono. FPManager (an
+    /// FPPropertiesWindow field), FootPrint, Wall, RoomDrawing and the FP tools are WPF controls
+    /// and shapes, so writing and reading a RoomPlan node and a room's cooling load cannot run
+    /// here; the cooling-load mapping they rest on (CoolingLoadManager, CLPropertyItem) does.
+    /// DuctData's id allocation is covered in FoundationTests; only explicit ids are used here.
+    /// </summary>
+    [Collection("DuctData")]
+    public class FloorplanTests
+    {
+        [Fact]
+        public void UndoManager_UndoesNewestFirst_RedoesTheLastUndone_AndANewEditDropsTheRedos()
+        {
+            var log = new List<string>();
+            int changes = 0;
+            var undo = new UndoManager();
+            undo.CanDoChanged += () => changes++;
+            DoUndoAction Edit(string name) => new DoUndoAction(() => log.Add("do " + name), () => log.Add("undo " + name));
+
+            undo.DoAndAdd(Edit("A"));
+            undo.DoAndAdd(Edit("B"));
+            undo.DoAndAdd(Edit("C"));
+            Assert.True(undo.CanUndo);
+            Assert.False(undo.CanRedo);
+
+            undo.Undo();
+            undo.Undo();
+            undo.Redo();                 // B, the last one undone, comes back first
+            Assert.True(undo.CanRedo);   // C can still be redone
+
+            undo.DoAndAdd(Edit("D"));    // a new edit: C is gone for good
+            Assert.False(undo.CanRedo);
+            undo.Undo();
+            undo.Undo();
+            undo.Undo();
+            Assert.False(undo.CanUndo);
+            undo.Redo();
+
+            Assert.Equal(new[]
+            {
+                "do A", "do B", "do C",
+                "undo C", "undo B", "do B",
+                "do D",
+                "undo D", "undo B", "undo A",
+                "do A",
+            }, log);
+            Assert.Equal(11, changes);
+        }
+
+        [Fact]
+        public void UndoManager_AnEditThatThrowsIsNotRecorded_AndEmptyStacksCannotBeUndoneOrRedone()
+        {
+            var undo = new UndoManager();
+            Assert.Throws<InvalidOperationException>(() => undo.Undo());
+            Assert.Throws<InvalidOperationException>(() => undo.Redo());
+
+            int value = 0;
+            undo.DoAndAdd(new DoUndoAction(() => value = 1, () => value = 0));
+            undo.Undo();
+            Assert.True(undo.CanRedo);
+
+            var failing = new DoUndoAction(() => throw new ArgumentException("bad edit"), () => value = -1);
+            Assert.Throws<ArgumentException>(() => undo.DoAndAdd(failing));
+            // Nothing was recorded, so the history is as before the failed edit.
+            Assert.False(undo.CanUndo);
+            Assert.True(undo.CanRedo);
+            undo.Redo();
+            Assert.Equal(1, value);
+            undo.Undo();
+            Assert.Equal(0, value);
+        }
+
+        [Fact]
+        public void DuctVertices_WrittenAndReadAsThePlanFileDoes_ComeBackWithTheirId_InAnyCulture()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            var ducts = new List<DuctData>();
+            try
+            {
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+                var points = new List<Point> { new Point(12.5, 40), new Point(-3.25, 0), new Point(1000, 7.125) };
+                var drawn = new DuctData(4711) { Vertices = points };   // as FPToolDuct creates it
+                ducts.Add(drawn);
+
+                // PlanLoader writes UId and VerticesToString(), and reads them into new DuctData(uid).
+                string vertices = drawn.VerticesToString();
+                Assert.Equal("12.5;40,-3.25;0,1000;7.125", vertices);
+                var loaded = new DuctData(drawn.UId);
+                ducts.Add(loaded);
+                loaded.SetVerticesFromString(vertices);
+                Assert.Equal(4711u, loaded.UId);
+                Assert.Equal(points, loaded.Vertices);
+
+                // Reading replaces what the duct held before.
+                loaded.SetVerticesFromString("1;2");
+                Assert.Equal(new[] { new Point(1, 2) }, loaded.Vertices);
+
+                // A duct without vertices is written as "" and comes back without any, not with (0,0).
+                var empty = new DuctData(4712);
+                ducts.Add(empty);
+                Assert.Equal("", empty.VerticesToString());
+                var emptyLoaded = new DuctData(4712);
+                ducts.Add(emptyLoaded);
+                emptyLoaded.SetVerticesFromString(empty.VerticesToString());
+                Assert.Empty(emptyLoaded.Vertices);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+                ducts.ForEach(d => d.Remove());
+            }
+        }
+
+        [Fact]
+        public void CoolingLoadProperties_HaveTheirDefaults_AndEachItemNameMapsBackToItsOwnProperty()
+        {
+            CoolingLoadManager.Init();
+            CoolingLoadManager.Init();   // Wall and RoomDrawing call it again for every new element
+
+            var expected = new Dictionary<string, (string[] Names, string Default)>
+            {
+                { "WallBehind", (new[] { "Indoor", "IndoorAC", "Outdoor" }, "Outdoor") },
+                { "WindowShading", (new[] { "Unshaded", "ShadedInside", "ShadedOutside" }, "ShadedInside") },
+                { "FloorBehind", (new[] { "Room", "RoomAC" }, "RoomAC") },
+                { "CeilingBehind", (new[] { "Room", "RoomAC", "FlatRoof", "Attic" }, "RoomAC") },
+            };
+            foreach (var pair in expected)
+            {
+                Assert.Single(CLProperty.AllProperties, p => p.Key == pair.Key);
+                CLProperty property = CLProperty.GetPropertyByKey(pair.Key);
+                Assert.Equal(pair.Value.Names, property.Items.Select(i => i.Name));
+                Assert.Equal(pair.Value.Default, property.DefaultItem.Name);
+                // FPManager writes item.Name under the property's key and reads it back with
+                // GetPropertyItem(key, name): each item must come back as the same object.
+                foreach (CLPropertyItem item in property.Items)
+                {
+                    Assert.Same(item, CLPropertyItem.GetPropertyItem(pair.Key, item.Name));
+                }
+            }
+            Assert.Same(CLProperty.GetPropertyByKey("WallBehind").DefaultItem, CoolingLoadManager.WallBehindProperty.DefaultItem);
+
+            // "Room" exists under floor and ceiling: the key decides which one a room gets.
+            Assert.NotSame(CLPropertyItem.GetPropertyItem("FloorBehind", "Room"), CLPropertyItem.GetPropertyItem("CeilingBehind", "Room"));
+
+            // Values the load must ignore: a name of another property, wrong case, unknown or
+            // missing key or value (GetStringFromAttribute gives null).
+            Assert.Null(CLPropertyItem.GetPropertyItem("FloorBehind", "Attic"));
+            Assert.Null(CLPropertyItem.GetPropertyItem("FloorBehind", "roomac"));
+            Assert.Null(CLPropertyItem.GetPropertyItem("RoofBehind", "Room"));
+            Assert.Null(CLPropertyItem.GetPropertyItem(null, "Room"));
+            Assert.Null(CLPropertyItem.GetPropertyItem("WallBehind", null));
+            Assert.Null(CLProperty.GetPropertyByKey("RoofBehind").DefaultItem);
+        }
+    }
+}
