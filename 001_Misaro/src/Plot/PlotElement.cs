@@ -662,6 +662,11 @@ namespace Misaro.Plot
 
             AddCommandContextMenuItem(ApplicationCommands.Delete, "", "/Images/DeleteHS.png");
 
+            if (HasEditableProperties)
+            {
+                AddCommandContextMenuItem(MisaroCommands.ElementProperties, "", "/Images/PropertiesHS.png");
+            }
+
             if (IsRotatable)
             {
                 AddContextMenuSeparator();
