@@ -1229,7 +1229,7 @@ namespace Misaro.Data
                 if (capacRangeArray != null && capacRangeArray.Length == 2)
                 {
                     data.MinOutdoorCapacity = uint.TryParse(capacRangeArray[0], out var minOutdoorCapacity) ? minOutdoorCapacity : 200;
-                    data.MinOutdoorCapacity = uint.TryParse(capacRangeArray[1], out var maxOutdoorCapacity) ? maxOutdoorCapacity : 350;
+                    data.MaxOutdoorCapacity = uint.TryParse(capacRangeArray[1], out var maxOutdoorCapacity) ? maxOutdoorCapacity : 350;
                 }
             }
 
