@@ -30,9 +30,10 @@ namespace Misaro.IO
 
         public RestoreBackupDialog()
         {
-            InitializeComponent();
             // Snapshot of the backup folder at the time the dialog opens.
+            // Assigned before InitializeComponent: Items raises no PropertyChanged.
             Items = new ObservableCollection<BackupFileItem>(BackupManager.GetBackupFiles());
+            InitializeComponent();
         }
 
         private void OnRestoreRequested(object obj)
