@@ -2586,7 +2586,11 @@ namespace Misaro.Core
 			//----------------------------
 			// PIPES AND BENDS
 			//----------------------------
-			if ( xmlElm.ParseDouble( "PipeB", out double pipeSegment ) ) {
+			if ( xmlElm.ParseDouble( "PipeA", out double pipeSegment ) ) {
+				pElm.PipeA = pipeSegment;
+			}
+
+			if ( xmlElm.ParseDouble( "PipeB", out pipeSegment ) ) {
 				pElm.PipeB = pipeSegment;
 			}
 
