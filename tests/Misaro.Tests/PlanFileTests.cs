@@ -112,6 +112,28 @@ namespace Misaro.Tests
         }
 
         [Fact]
+        public void CheckValidity_KpmlAcceptedOnlyWithThePlainXmlHeaderThatLoadPlanLooksFor()
+        {
+            string plain = TempFile(".KPML");
+            string other = TempFile(".kpml");
+            try
+            {
+                // LoadStartupPlan: a .kpml that LoadPlan reads as plain XML is no corrupt file.
+                File.WriteAllText(plain, "<?xml version='1.0' encoding='UTF-8'?>" + Environment.NewLine + "<ACPlan/>");
+                Assert.True(FileFormat.CheckValidity(plain));
+
+                // Any other first line makes LoadPlan open it as a container, which it is not.
+                File.WriteAllText(other, "<?xml version=\"1.0\"?><ACPlan/>");
+                Assert.False(FileFormat.CheckValidity(other));
+            }
+            finally
+            {
+                File.Delete(plain);
+                File.Delete(other);
+            }
+        }
+
+        [Fact]
         public void BackupFileItem_ShowsTheProjectNameOfABackupNamedAsTheTimerNamesIt()
         {
             // Before Init there is no backup folder, and nothing is listed or deleted.

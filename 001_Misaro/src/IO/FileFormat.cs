@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.IO.Packaging;
 using System.Text;
 using System.Windows.Controls;
@@ -61,10 +62,20 @@ namespace Misaro.IO
         }
 
         /// <summary>
-        /// True when the file opens as a container with plan data.
+        /// True when the file opens as a container with plan data, or is a .kpml file that
+        /// PlanLoader.LoadPlan reads as plain XML (its first line holds the XML declaration).
         /// </summary>
         public static bool CheckValidity(string filename)
         {
+            if (Path.GetExtension(filename).ToLower() == ".kpml")
+            {
+                string firstLine = File.ReadLines(filename).FirstOrDefault();
+                if (firstLine != null && firstLine.Contains("<?xml version='1.0' encoding='UTF-8'?>"))
+                {
+                    return true;
+                }
+            }
+
             var file = Open(filename);
             file.Close();
             return file.Error == null;
