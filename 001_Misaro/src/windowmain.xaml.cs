@@ -191,6 +191,10 @@ namespace Misaro
             
             items.Add(new MainMenuItemViewModel { Command = MisaroCommands.PartList, Header = "Teile-Liste ..." });
             items.Add(new MainMenuItemViewModel { Command = MisaroCommands.CmdPlan3D, Header = "3D-Ansicht ..." });
+            items.Add(new MainMenuItemViewModel { Command = MisaroCommands.CmdRemoteControlPanel, Header = MisaroCommands.CmdRemoteControlPanel.Text });
+            items.Add(new MainMenuItemViewModel { Command = MisaroCommands.TreeView, Header = MisaroCommands.TreeView.Text });
+            items.Add(new MainMenuItemViewModel { Command = (ICommand)MisaroCommands.SetFreeConnectorMode, Header = Properties.Resources.Command_FreeConnectorMode });
+            items.Add(new MainMenuItemViewModel { Command = (ICommand)MisaroCommands.SetOrthogonalConnectorMode, Header = Properties.Resources.Command_OrthogonalConnectorMode });
             items.Add(sep);
 
             ViewMenuItems = items;
@@ -2541,6 +2545,9 @@ namespace Misaro
                         // connector as data.
                         if(plotButton != null && sender is Grid)
                         {
+                            // The ListBox captured the mouse on the press: let go, so that the
+                            // floor gets the move and the release.
+                            Mouse.Capture(null);
                             ActivateCreateTool(plotButton.Element);
                             return;
                         }
