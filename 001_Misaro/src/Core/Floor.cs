@@ -1708,6 +1708,7 @@ namespace Misaro.Core
 
         void PlotElement_MouseRightButtonDown(object sender, MouseButtonEventArgs e)
         {
+            PlanManager.Instance.CurrentTool.OnElementMouseRightDown(this, (PlotElement)sender, e);
         }
 
         private void PlotElement_MouseDoubleClick(object sender, MouseButtonEventArgs e)
