@@ -2591,6 +2591,22 @@ namespace Misaro
         }
 
         /// <summary>
+        /// The wiring overlay is cleaned up like PlanTreeView and RemoteControlPanel2View: the view
+        /// model being replaced, and the current one when the overlay leaves the tree.
+        /// </summary>
+        private void WiringOverlay_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
+        {
+            if (e.OldValue is WiringViewModel vm)
+                vm.Cleanup();
+        }
+
+        private void WiringOverlay_Unloaded(object sender, RoutedEventArgs e)
+        {
+            if (((FrameworkElement)sender).DataContext is WiringViewModel vm)
+                vm.Cleanup();
+        }
+
+        /// <summary>
         /// The ComboBox binds SeriesPreset one way, so a pick never writes to the cycle by itself.
         /// This handler applies it through ChangeSeries, but only after the user confirms any
         /// elements the change would remove.
