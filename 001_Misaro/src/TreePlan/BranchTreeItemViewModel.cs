@@ -10,11 +10,15 @@ namespace Misaro.TreePlan
     {
         public BranchTreeItemViewModel(PlotElementTPiece peTPiece) : base(peTPiece)
         {
+            // A box as wide as the outdoor unit's; the bottom lines leave from its middle.
+            ContentWidth = 50;
         }
 
         public PlotElementTPiece PlotElementTPiece => PlotElement as PlotElementTPiece;
 
         public override bool HasSidePort => true;
+
+        public override double BottomPortOffset => ContentWidth / 2;
 
         /// <summary>
         /// The T-piece's device name; null for third-party T-pieces, which have no data set.

@@ -13,6 +13,8 @@ namespace Misaro.TreePlan
             : base(peExternalConnector)
         {
             TPieces = tPieces;
+            // A box as wide as the outdoor unit's; the bottom lines leave from its middle.
+            ContentWidth = 50;
         }
 
         public PlotElementExternalConnector PlotElementExternalConnector => PlotElement as PlotElementExternalConnector;
@@ -23,6 +25,8 @@ namespace Misaro.TreePlan
         public TPieceSet TPieces { get; }
 
         public override bool HasSidePort => true;
+
+        public override double BottomPortOffset => ContentWidth / 2;
 
         /// <summary>
         /// The device name of the T-pieces; null for an empty set.

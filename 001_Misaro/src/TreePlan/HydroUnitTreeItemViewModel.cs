@@ -9,11 +9,15 @@ namespace Misaro.TreePlan
     {
         public HydroUnitTreeItemViewModel(PlotElementHydroUnit peHydroUnit) : base(peHydroUnit)
         {
+            // A box as wide as the outdoor unit's; the bottom lines leave from its middle.
+            ContentWidth = 50;
         }
 
         public PlotElementHydroUnit PlotElementHydroUnit => PlotElement as PlotElementHydroUnit;
 
         public override bool HasSidePort => false;
+
+        public override double BottomPortOffset => ContentWidth / 2;
 
         protected override string GetName()
         {

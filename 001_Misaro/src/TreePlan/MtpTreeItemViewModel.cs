@@ -9,11 +9,15 @@ namespace Misaro.TreePlan
     {
         public MtpTreeItemViewModel(PlotElementMultiTPiece peMultiTPiece) : base(peMultiTPiece)
         {
+            // A box as wide as the outdoor unit's; the bottom lines leave from its middle.
+            ContentWidth = 50;
         }
 
         public PlotElementMultiTPiece PlotElementMultiTPiece => PlotElement as PlotElementMultiTPiece;
 
         public override bool HasSidePort => false;
+
+        public override double BottomPortOffset => ContentWidth / 2;
 
         protected override string GetName()
         {
