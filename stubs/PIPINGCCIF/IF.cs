@@ -7,10 +7,9 @@
 // The answer holds only what follows from the request itself. For each refrigerant system: whether
 // every indoor unit is connected through its parent units to the outdoor unit, whether there is at
 // least one indoor unit, and whether the capacity codes of the indoor units together stay within the
-// outdoor unit's capacity code times the project's MaxCapacity percentage; and for each indoor unit
-// that carries its own capacities (AHUCapacityCooling/AHUCapacityHeating), those capacities. The
-// stand-in knows no pipe, height or refrigerant tables: the pipe length and height checks are
-// answered with "-" (not available) and no refrigerant charge is given.
+// outdoor unit's capacity code times the project's MaxCapacity percentage. The stand-in knows no
+// pipe, height or refrigerant tables: the pipe length and height checks are answered with "-" (not
+// available) and no refrigerant charge and no corrected capacities are given.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -249,24 +248,6 @@ namespace PIPINGCCIF
             w.WriteAttributeString("IndoorQuantity", indoorUnits.Count >= 1 ? "OK" : "NG");
             w.WriteAttributeString("IndoorQuantityMin", "1");
             w.WriteEndElement();
-
-            foreach (var unit in indoorUnits)
-            {
-                double cooling = ParseNumber(Attribute(unit, "AHUCapacityCooling"));
-                double heating = ParseNumber(Attribute(unit, "AHUCapacityHeating"));
-                if (double.IsNaN(cooling) || double.IsNaN(heating))
-                {
-                    continue;
-                }
-
-                w.WriteStartElement("Unit");
-                w.WriteAttributeString("ID", Attribute(unit, "ID"));
-                w.WriteStartElement("Capacity");
-                w.WriteAttributeString("CoolingTotalCapacity", cooling.ToString(CultureInfo.InvariantCulture));
-                w.WriteAttributeString("HeatingCapacity", heating.ToString(CultureInfo.InvariantCulture));
-                w.WriteEndElement();
-                w.WriteEndElement();
-            }
 
             w.WriteEndElement();
         }

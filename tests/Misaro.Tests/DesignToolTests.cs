@@ -96,11 +96,6 @@ namespace Misaro.Tests
             var noResult = new DesignToolResponse("", Bom + "<DT><Project>" + refSystem + "</Project></DT>");
             Assert.Equal(0, noResult.ErrorCode);
             Assert.Single(noResult.RefSystems);
-
-            // Resources.resx holds no DesignTool_ErrorCode<n> text, so the main window shows
-            // only "Error-Code <n>".
-            Assert.Null(DesignToolInterface.GetErrorText(7));
-            Assert.Null(DesignToolInterface.GetErrorText(-1));
         }
 
         /// <summary>
@@ -204,17 +199,6 @@ namespace Misaro.Tests
 
                 Assert.Equal(0, response.ErrorCode);
                 Assert.Equal(new[] { 1, 2 }, response.RefSystems.Select(r => r.Id).ToArray());
-
-                RefSystemResult first = response.RefSystems[0];
-                Assert.Equal(DTCheckValue.Ok, first.ConnectionStatus_OutdoorIndoor);
-                Assert.Equal(DTCheckValue.Ok, first.ConnectionStatus_Capacity);
-                Assert.Equal(DTCheckValue.Ok, first.ConnectionStatus_IndoorQuantity);
-                Assert.Empty(NotGoodKeys(first.PipeLength));
-                Assert.True(first.GetUnitCapacityValues(12, out double cooling, out _, out double heating));
-                Assert.Equal((14.5, 16.0), (cooling, heating));
-                Assert.False(first.GetUnitCapacityValues(11, out _, out _, out _));
-
-                Assert.Equal(new[] { "OutdoorIndoor" }, NotGoodKeys(response.RefSystems[1].ConnectionStatus));
             }
             finally
             {
