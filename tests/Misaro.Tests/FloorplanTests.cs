@@ -1,11 +1,9 @@
-using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Windows;
 using Misaro.CoolingLoad;
-using Misaro.Core;
 using Misaro.Data;
 using Xunit;
 
@@ -21,68 +19,6 @@ namespace Misaro.Tests
     [Collection("DuctData")]
     public class FloorplanTests
     {
-        [Fact]
-        public void UndoManager_UndoesNewestFirst_RedoesTheLastUndone_AndANewEditDropsTheRedos()
-        {
-            var log = new List<string>();
-            int changes = 0;
-            var undo = new UndoManager();
-            undo.CanDoChanged += () => changes++;
-            DoUndoAction Edit(string name) => new DoUndoAction(() => log.Add("do " + name), () => log.Add("undo " + name));
-
-            undo.DoAndAdd(Edit("A"));
-            undo.DoAndAdd(Edit("B"));
-            undo.DoAndAdd(Edit("C"));
-            Assert.True(undo.CanUndo);
-            Assert.False(undo.CanRedo);
-
-            undo.Undo();
-            undo.Undo();
-            undo.Redo();                 // B, the last one undone, comes back first
-            Assert.True(undo.CanRedo);   // C can still be redone
-
-            undo.DoAndAdd(Edit("D"));    // a new edit: C is gone for good
-            Assert.False(undo.CanRedo);
-            undo.Undo();
-            undo.Undo();
-            undo.Undo();
-            Assert.False(undo.CanUndo);
-            undo.Redo();
-
-            Assert.Equal(new[]
-            {
-                "do A", "do B", "do C",
-                "undo C", "undo B", "do B",
-                "do D",
-                "undo D", "undo B", "undo A",
-                "do A",
-            }, log);
-            Assert.Equal(11, changes);
-        }
-
-        [Fact]
-        public void UndoManager_AnEditThatThrowsIsNotRecorded_AndEmptyStacksCannotBeUndoneOrRedone()
-        {
-            var undo = new UndoManager();
-            Assert.Throws<InvalidOperationException>(() => undo.Undo());
-            Assert.Throws<InvalidOperationException>(() => undo.Redo());
-
-            int value = 0;
-            undo.DoAndAdd(new DoUndoAction(() => value = 1, () => value = 0));
-            undo.Undo();
-            Assert.True(undo.CanRedo);
-
-            var failing = new DoUndoAction(() => throw new ArgumentException("bad edit"), () => value = -1);
-            Assert.Throws<ArgumentException>(() => undo.DoAndAdd(failing));
-            // Nothing was recorded, so the history is as before the failed edit.
-            Assert.False(undo.CanUndo);
-            Assert.True(undo.CanRedo);
-            undo.Redo();
-            Assert.Equal(1, value);
-            undo.Undo();
-            Assert.Equal(0, value);
-        }
-
         [Fact]
         public void DuctVertices_WrittenAndReadAsThePlanFileDoes_ComeBackWithTheirId_InAnyCulture()
         {

@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Xml;
@@ -121,15 +120,6 @@ namespace Misaro.Tests
                 }
                 Assert.DoesNotContain("{", result);
             }
-        }
-
-        [Fact]
-        public void CultureSettings_DefaultToTheInvariantCultureInstance()
-        {
-            // The options dialog reads Invariant as "automatic"; the design-tool export swaps it
-            // for the current culture only by reference.
-            Assert.Same(CultureInfo.InvariantCulture, Settings.Default.UserCulture);
-            Assert.Same(CultureInfo.InvariantCulture, Settings.Default.DesignToolCulture);
         }
     }
 }

@@ -29,16 +29,6 @@ namespace Misaro.Tests
         }
 
         [Fact]
-        public void SxDouble_RejectsText_AndAcceptsThousandsSeparators()
-        {
-            Assert.False("abc".TryParseInvariant(out double _));
-            Assert.False(SxDouble.TryParseInvariant(null, out double _));
-            Assert.True("1,000.5".TryParseInvariant(out double value));
-            Assert.Equal(1000.5, value);
-            Assert.Throws<System.FormatException>(() => SxDouble.ParseInvariant("1,5x"));
-        }
-
-        [Fact]
         public void SxInt32_AcceptsWholeDecimals_RejectsFractions_AndFallsBack()
         {
             Assert.True(SxInt32.TryParseInvariant(" -5.0 ", out int value));

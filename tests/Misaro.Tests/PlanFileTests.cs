@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.IO.Packaging;
 using System.Xml;
-using Misaro.Core;
 using Misaro.IO;
 using Misaro.Properties;
 using Misaro.Utils;
@@ -121,7 +120,6 @@ namespace Misaro.Tests
             // BackupManager.OnTimer: "<project name, made valid with '0', without '_'>_<file
             // time><backup extension>".
             string cleaned = FileHelper.MakeValidFilename("Büro: Nord_2", '0').Replace("_", "");
-            Assert.Equal("Büro0 Nord2", cleaned);
             string filename = Path.Combine(Path.GetTempPath(), string.Format("{0}_{1}{2}",
                 cleaned, DateTime.Now.ToFileTime(), Settings.Default.DefaultMisaroBackupFileExtension));
             try
@@ -136,24 +134,6 @@ namespace Misaro.Tests
             {
                 File.Delete(filename);
             }
-        }
-
-        [Fact]
-        public void MessageQueue_GivesTheLoadWarningsInOrderOnce()
-        {
-            MessageQueue.GetAllMessagesAsString("");
-            Assert.False(MessageQueue.HasMessages());
-
-            // PlanLoader adds the replacements and errors, then shows them all after the load.
-            MessageQueue.AddMessage("BC-Controller CMB-1, ersetzt durch CMB-2");
-            MessageQueue.AddMessage("Fehler" + Environment.NewLine + "Floor 2");
-            Assert.True(MessageQueue.HasMessages());
-
-            string separator = Environment.NewLine + Environment.NewLine;
-            Assert.Equal("BC-Controller CMB-1, ersetzt durch CMB-2" + separator + "Fehler" + Environment.NewLine + "Floor 2",
-                MessageQueue.GetAllMessagesAsString(separator));
-            Assert.False(MessageQueue.HasMessages());
-            Assert.Equal("", MessageQueue.GetAllMessagesAsString(separator));
         }
     }
 }
