@@ -51,7 +51,7 @@ public static class DesignToolInterface {
 
     internal static Task StartServer() {
         return Task.Run(() => {
-            // Starts only from NotRunning or NotAvailable. Starting, Running and Stopped return
+            // Starts only from NotRunning or NotAvailable. Starting, Running and Stopping return
             // without a new attempt.
             if (ServerState != DesignToolServerState.NotRunning && ServerState != DesignToolServerState.NotAvailable) {
                 return;

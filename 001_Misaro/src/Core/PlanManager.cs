@@ -467,7 +467,7 @@ namespace Misaro.Core
         public void HandleKeyUpEvent(object sender, KeyEventArgs e)
         {
             // The current tool sees the key only when it comes from a window and the floor is in
-            // ViewMode.NONE. GeneralKeyUp is raised in every case.
+            // FloorDisplayMode.EditPlot. GeneralKeyUp is raised in every case.
             if (sender is Window && CurrentFloor.DisplayMode == FloorDisplayMode.EditPlot)
                 CurrentTool.OnWindowKeyUp(sender as Window, e);
 

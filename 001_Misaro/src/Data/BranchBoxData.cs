@@ -35,7 +35,8 @@ namespace Misaro.Data
         }
 
         /// <summary>
-        /// The inlet takes the largest size of its outlets (see BranchBoxHelper.GetIndoorDiameters).
+        /// The inlet takes one fixed size for every box, whatever its outlets: liquid 10, gas 16, no
+        /// gas high.
         /// </summary>
         public DiameterSet PortToAncestorDimensions => new DiameterSet(10, 16);
 

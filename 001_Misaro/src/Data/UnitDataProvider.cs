@@ -721,7 +721,7 @@ namespace Misaro.Data
                         iuType = (IndoorUnitTypes)Enum.Parse(typeof(IndoorUnitTypes), childNode.Attributes["unitType"].Value);
 
                     PipeSystemType childPipeSystemType = PipeSystemType.Refrigerant;
-                    // Only the exact value "Water" selects water piping. Anything else is air.
+                    // Only the exact value "Water" selects water piping. Anything else is refrigerant.
                     if (childNode.Attributes["pipeSystemType"] != null && childNode.Attributes["pipeSystemType"].Value == "Water")
                         childPipeSystemType = PipeSystemType.Water;
 

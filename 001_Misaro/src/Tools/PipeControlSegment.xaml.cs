@@ -49,7 +49,7 @@ namespace Misaro.Tools
             e.Handled = true;
             if (Mouse.Captured != null && this.DataContext is PipeControlSegmentViewModel s)
             {
-                // In Edit mode a release without a drag raises Removed for the segment.
+                // In Default mode a release without a drag raises Removed for the segment.
                 if (s.EditMode == ConnectorEditMode.Default)
                 {
                     Mouse.Captured?.ReleaseMouseCapture();

@@ -3,6 +3,7 @@ namespace Misaro.Tracing
     public enum TracingCategories
     {
         /// <summary>
+        /// Default category used by AddMessage without a category.
         /// The numbers are explicit, so reordering these lines keeps each value.
         /// </summary>
         Note = 0,
