@@ -171,7 +171,7 @@ namespace Misaro.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Setzen.
         /// </summary>
-        internal static string Button_Set {
+        public static string Button_Set {
             get {
                 return ResourceManager.GetString("Button_Set", resourceCulture);
             }
@@ -1386,7 +1386,7 @@ namespace Misaro.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Innengerätezubehör.
         /// </summary>
-        internal static string ProductCategory_IndoorUnitAccessories {
+        public static string ProductCategory_IndoorUnitAccessories {
             get {
                 return ResourceManager.GetString("ProductCategory_IndoorUnitAccessories", resourceCulture);
             }
@@ -1449,7 +1449,7 @@ namespace Misaro.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Außengerätezubehör.
         /// </summary>
-        internal static string ProductCategory_OutdoorUnitAccessories {
+        public static string ProductCategory_OutdoorUnitAccessories {
             get {
                 return ResourceManager.GetString("ProductCategory_OutdoorUnitAccessories", resourceCulture);
             }
@@ -1647,7 +1647,7 @@ namespace Misaro.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Adresse.
         /// </summary>
-        internal static string Translation_Address {
+        public static string Translation_Address {
             get {
                 return ResourceManager.GetString("Translation_Address", resourceCulture);
             }
@@ -1782,7 +1782,7 @@ namespace Misaro.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Leistungsklasse.
         /// </summary>
-        internal static string Translation_CapacityCode {
+        public static string Translation_CapacityCode {
             get {
                 return ResourceManager.GetString("Translation_CapacityCode", resourceCulture);
             }
@@ -1863,7 +1863,7 @@ namespace Misaro.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Löschen.
         /// </summary>
-        internal static string Translation_delete {
+        public static string Translation_delete {
             get {
                 return ResourceManager.GetString("Translation_delete", resourceCulture);
             }
@@ -1881,7 +1881,7 @@ namespace Misaro.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Gerätefernbedienung.
         /// </summary>
-        internal static string Translation_DeviceRemoteControl {
+        public static string Translation_DeviceRemoteControl {
             get {
                 return ResourceManager.GetString("Translation_DeviceRemoteControl", resourceCulture);
             }
@@ -2304,7 +2304,7 @@ namespace Misaro.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Modell.
         /// </summary>
-        internal static string Translation_Model {
+        public static string Translation_Model {
             get {
                 return ResourceManager.GetString("Translation_Model", resourceCulture);
             }
@@ -2331,7 +2331,7 @@ namespace Misaro.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Name.
         /// </summary>
-        internal static string Translation_Name {
+        public static string Translation_Name {
             get {
                 return ResourceManager.GetString("Translation_Name", resourceCulture);
             }
@@ -2709,7 +2709,7 @@ namespace Misaro.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Zentrale Fernbedienungen.
         /// </summary>
-        internal static string Translation_SystemRemoteControls {
+        public static string Translation_SystemRemoteControls {
             get {
                 return ResourceManager.GetString("Translation_SystemRemoteControls", resourceCulture);
             }
@@ -2844,7 +2844,7 @@ namespace Misaro.Properties {
         /// <summary>
         ///   Looks up a localized string similar to °C.
         /// </summary>
-        internal static string Unit_Celsius {
+        public static string Unit_Celsius {
             get {
                 return ResourceManager.GetString("Unit_Celsius", resourceCulture);
             }
