@@ -77,9 +77,9 @@ namespace Misaro.Tests
 
             Assert.True(RtfExport.Merge(new[] { first, second }, output));
 
-            // The second body runs from its "\pard" to just before its last "\par"; "\pard" turns
-            // into "\page\par\par".
-            Assert.Equal(@"{\rtf1\ansi\pard Erste\par\page\par\par Zweite}", File.ReadAllText(output));
+            // The second body runs from its "\pard" to just before its last "\par", which is put back
+            // after it; "\pard" turns into "\page\par\par".
+            Assert.Equal(@"{\rtf1\ansi\pard Erste\par\page\par\par Zweite\par}", File.ReadAllText(output));
         }
 
         [Fact]
@@ -105,6 +105,22 @@ namespace Misaro.Tests
             var noBrace = WriteFile("nobrace.rtf", @"{\rtf1\pard Kaputt\par");
             Assert.True(RtfExport.Merge(new[] { noBrace, only }, output2));
             Assert.Equal(@"{\rtf1\pard Nur\par}", File.ReadAllText(output2));
+        }
+
+        [Fact]
+        public void RtfExport_Merge_OfThreeShippedDescriptions_KeepsEachNameAndDescription()
+        {
+            // The descriptions the build copies to the output folder (the test's, as Misaro's).
+            var dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, KlimaConfig.Settings.PathToDescriptions);
+            var files = new[] { "FB-K1", "ZS-50", "FB-IR1" }.Select(n => Path.Combine(dir, n + RtfExport.DefaultFileExtension)).ToList();
+            var output = Path.Combine(_dir, "out.rtf");
+
+            Assert.True(RtfExport.Merge(files, output));
+
+            // One document with the first file's header; each later product follows a page break.
+            Assert.Equal(@"{\rtf1\ansi\ansicpg1252\deff0{\fonttbl{\f0 Arial;}}\pard\f0\fs20 {\b FB-K1}\par Kabelfernbedienung\par"
+                + @"\page\par\par\f0\fs20 {\b ZS-50}\par Zentrale Steuerung f\'fcr 50 Ger\'e4te\par"
+                + @"\page\par\par\f0\fs20 {\b FB-IR1}\par Infrarotfernbedienung\par}" + "\n", File.ReadAllText(output));
         }
 
         [Fact]

@@ -54,7 +54,8 @@ namespace Misaro.Documents
 							// extract \par....\par content of current content
 							var indexStart = content.IndexOf(@"\par");
 							// The body runs from the first \par up to the character before the
-							// last \par; anything from the last \par on is dropped.
+							// last \par; anything from the last \par on is dropped, and the \par
+							// is put back after the inserted body.
 							var indexEnd = content.LastIndexOf(@"\par") - 1;
 							if (indexStart < 0 || indexEnd < 0)
 							{
@@ -83,7 +84,7 @@ namespace Misaro.Documents
 							}
 
 							// create new string and add to content
-							newContent = newContent.Insert(indexIns, part);
+							newContent = newContent.Insert(indexIns, part + @"\par");
 							content = newContent;
 						}
 					}
