@@ -1,9 +1,11 @@
 // Stand-in for PdfSharp.Xps, an XPS-to-PDF converter that no package registry serves.
 // It writes a PDF with one page for each page of the XPS document, in the page's size, and
-// draws none of the page's content. BelmeVan's PrintHelper calls Convert only.
+// draws the page's content on it as a 300 dpi image (no text or vector graphics).
+// BelmeVan's PrintHelper calls Convert only.
 using System.IO;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using System.Windows.Xps.Packaging;
-using System.Xml;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 
@@ -21,16 +23,25 @@ namespace PdfSharp.Xps
             using (var xps = new XpsDocument(xpsFilename, FileAccess.Read))
             using (var pdf = new PdfDocument())
             {
-                foreach (IXpsFixedDocumentReader document in xps.FixedDocumentSequenceReader.FixedDocuments)
+                var paginator = xps.GetFixedDocumentSequence().DocumentPaginator;
+                for (var i = 0; i < paginator.PageCount; i++)
                 {
-                    foreach (IXpsFixedPageReader page in document.FixedPages)
+                    var page = paginator.GetPage(i);
+                    // XPS measures in 1/96 inch, PDF in points (1/72 inch).
+                    var bitmap = new RenderTargetBitmap((int)(page.Size.Width * 300 / 96), (int)(page.Size.Height * 300 / 96), 300, 300, PixelFormats.Pbgra32);
+                    bitmap.Render(page.Visual);
+                    var encoder = new PngBitmapEncoder();
+                    encoder.Frames.Add(BitmapFrame.Create(bitmap));
+
+                    var pdfPage = pdf.AddPage();
+                    pdfPage.Width = XUnit.FromPoint(page.Size.Width * 72 / 96);
+                    pdfPage.Height = XUnit.FromPoint(page.Size.Height * 72 / 96);
+                    using (var png = new MemoryStream())
+                    using (var gfx = XGraphics.FromPdfPage(pdfPage))
                     {
-                        var reader = page.XmlReader;
-                        reader.MoveToContent();
-                        // XPS measures in 1/96 inch, PDF in points (1/72 inch).
-                        var pdfPage = pdf.AddPage();
-                        pdfPage.Width = XUnit.FromPoint(XmlConvert.ToDouble(reader.GetAttribute("Width")) * 72 / 96);
-                        pdfPage.Height = XUnit.FromPoint(XmlConvert.ToDouble(reader.GetAttribute("Height")) * 72 / 96);
+                        encoder.Save(png);
+                        png.Position = 0;
+                        gfx.DrawImage(XImage.FromStream(png), 0, 0, pdfPage.Width.Point, pdfPage.Height.Point);
                     }
                 }
 
