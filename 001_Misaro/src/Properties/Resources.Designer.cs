@@ -691,6 +691,123 @@ namespace Misaro.Properties {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Die Summe der Leistungsklassen der Innengeräte liegt außerhalb des zulässigen Bereichs des Außengeräts..
+        /// </summary>
+        internal static string Error_NewDesignToolConnectionStatusCapacity {
+            get {
+                return ResourceManager.GetString("Error_NewDesignToolConnectionStatusCapacity", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Die Anzahl der Innengeräte liegt außerhalb des zulässigen Bereichs des Außengeräts..
+        /// </summary>
+        internal static string Error_NewDesignToolConnectionStatusIndoorQuantity {
+            get {
+                return ResourceManager.GetString("Error_NewDesignToolConnectionStatusIndoorQuantity", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Die Innengeräte können nicht an dieses Außengerät angeschlossen werden..
+        /// </summary>
+        internal static string Error_NewDesignToolConnectionStatusOutdoorIndoor {
+            get {
+                return ResourceManager.GetString("Error_NewDesignToolConnectionStatusOutdoorIndoor", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Höhenunterschied zwischen BC-Controller und Slave-BC.
+        /// </summary>
+        internal static string Error_NewDesignToolHeightLimitationBCControllerBCSlaveController {
+            get {
+                return ResourceManager.GetString("Error_NewDesignToolHeightLimitationBCControllerBCSlaveController", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Höhenunterschied zwischen BC-Controller und Innengerät.
+        /// </summary>
+        internal static string Error_NewDesignToolHeightLimitationBCControllerIndoor {
+            get {
+                return ResourceManager.GetString("Error_NewDesignToolHeightLimitationBCControllerIndoor", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Höhenunterschied zwischen den Innengeräten.
+        /// </summary>
+        internal static string Error_NewDesignToolHeightLimitationIndoorIndoor {
+            get {
+                return ResourceManager.GetString("Error_NewDesignToolHeightLimitationIndoorIndoor", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Höhenunterschied zwischen Außen- und Innengerät.
+        /// </summary>
+        internal static string Error_NewDesignToolHeightLimitationOutdoorIndoor {
+            get {
+                return ResourceManager.GetString("Error_NewDesignToolHeightLimitationOutdoorIndoor", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Höhenunterschied zwischen den Außengeräten.
+        /// </summary>
+        internal static string Error_NewDesignToolHeightLimitationOutdoorOutdoor {
+            get {
+                return ResourceManager.GetString("Error_NewDesignToolHeightLimitationOutdoorOutdoor", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Leitungslänge vom ersten Abzweig zum entferntesten Innengerät.
+        /// </summary>
+        internal static string Error_NewDesignToolPipeLengthLengthFarAfterAllow {
+            get {
+                return ResourceManager.GetString("Error_NewDesignToolPipeLengthLengthFarAfterAllow", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Äquivalente Leitungslänge vom ersten Abzweig zum entferntesten Innengerät.
+        /// </summary>
+        internal static string Error_NewDesignToolPipeLengthLengthFarAfterEquiv {
+            get {
+                return ResourceManager.GetString("Error_NewDesignToolPipeLengthLengthFarAfterEquiv", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Leitungslänge zum entferntesten Innengerät.
+        /// </summary>
+        internal static string Error_NewDesignToolPipeLengthLengthFarAllow {
+            get {
+                return ResourceManager.GetString("Error_NewDesignToolPipeLengthLengthFarAllow", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Äquivalente Leitungslänge zum entferntesten Innengerät.
+        /// </summary>
+        internal static string Error_NewDesignToolPipeLengthLengthFarEquiv {
+            get {
+                return ResourceManager.GetString("Error_NewDesignToolPipeLengthLengthFarEquiv", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Gesamtlänge der Leitungen.
+        /// </summary>
+        internal static string Error_NewDesignToolPipeLengthLengthTotal {
+            get {
+                return ResourceManager.GetString("Error_NewDesignToolPipeLengthLengthTotal", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Am Außengerät ist keine Leitung angeschlossen..
         /// </summary>
         internal static string Error_OutdoorUnitNotConnected {
