@@ -40,6 +40,8 @@ namespace Misaro.Tools
 
         private void OnLeftUp(object sender, MouseButtonEventArgs e)
         {
+            // Always marked handled, so the release does not reach elements further up.
+            e.Handled = true;
             _isDragStarted = false;
             Mouse.Captured?.ReleaseMouseCapture();
             // Raised on every left button release, whether or not a drag took place.
