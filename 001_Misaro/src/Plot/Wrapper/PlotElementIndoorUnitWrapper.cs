@@ -442,6 +442,16 @@ iu.Series == LesSeries.M || iu.Series == LesSeries.MrSlim)
         protected override void CleanupOverride()
         {
             RemoteControlDevice.DataChanged -= OnRcDataChanged;
+            // Detached so that a view letting go of its lists cannot write a cleared selection
+            // back to the unit.
+            UnitTypes.SelectedItemChanged -= UnitTypes_SelectedItemChanged;
+            if (AvailableUnits != null) AvailableUnits.SelectedItemChanged -= AvailableUnits_SelectedItemChanged;
+            if (AvailableModels != null) AvailableModels.SelectedItemChanged -= AvailableModels_SelectedItemChanged;
+            if (AvailableCapacities != null) AvailableCapacities.SelectedItemChanged -= AvailableCapacitiesSelectedItemChanged;
+            if (AvailableAdaptedModels != null) AvailableAdaptedModels.SelectedItemChanged -= AvailableAdaptedModels_SelectedItemChanged;
+            if (AvailableAdaptedCapacities != null) AvailableAdaptedCapacities.SelectedItemChanged -= AvailableAdaptedCapacities_SelectedItemChanged;
+            if (AvailableRemoteControls != null) AvailableRemoteControls.SelectedItemChanged -= AvailableRemoteControls_SelectedItemChanged;
+            UnitAccessoryItem.IsSetChanged -= OnUnitAccessoryItemChanged;
             base.CleanupOverride();
         }
 

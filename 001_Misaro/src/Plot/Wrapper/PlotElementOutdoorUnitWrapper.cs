@@ -94,6 +94,17 @@ namespace Misaro.Plot.Wrapper
          VaporizationTemperatures.SelectedItem = Unit.VaporizationTemperature;
       }
 
+      protected override void CleanupOverride()
+      {
+         // Detached so that a view letting go of its lists cannot write a cleared selection back
+         // to the unit.
+         if (AvailableModels != null)
+            AvailableModels.SelectedItemChanged -= AvailableModelsSelectedItemChanged;
+         VaporizationTemperatures.SelectedItemChanged -= VaporizationTemperatures_SelectedItemChanged;
+         UnitAccessoryItem.IsSetChanged -= OnUnitAccessoryItemChanged;
+         base.CleanupOverride();
+      }
+
       private void UpdateUnitsComboBox()
       {
          // Detached first so that selecting in the rebuilt list does not write back to the unit.
