@@ -1,10 +1,12 @@
 // Stand-in for PdfSharp.Xps, an XPS-to-PDF converter that no package registry serves.
 // It writes a PDF with one page for each page of the XPS document, in the page's size, and
-// draws the page's content on it as a 300 dpi image (no text or vector graphics).
+// draws the page's content on it as a 300 dpi image (no text or vector graphics). Before a page
+// is drawn, the dispatcher runs what is queued, so that the page's visual brushes are laid out.
 // BelmeVan's PrintHelper calls Convert only.
 using System.IO;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using System.Windows.Threading;
 using System.Windows.Xps.Packaging;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
@@ -27,6 +29,9 @@ namespace PdfSharp.Xps
                 for (var i = 0; i < paginator.PageCount; i++)
                 {
                     var page = paginator.GetPage(i);
+                    // A VisualBrush lays out its visual in a callback queued on the dispatcher;
+                    // an empty call at a lower priority lets that callback run first.
+                    page.Visual.Dispatcher.Invoke(() => { }, DispatcherPriority.Background);
                     // XPS measures in 1/96 inch, PDF in points (1/72 inch).
                     var bitmap = new RenderTargetBitmap((int)(page.Size.Width * 300 / 96), (int)(page.Size.Height * 300 / 96), 300, 300, PixelFormats.Pbgra32);
                     bitmap.Render(page.Visual);
