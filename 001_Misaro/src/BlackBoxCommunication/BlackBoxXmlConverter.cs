@@ -138,12 +138,12 @@ namespace Misaro.BlackBoxCommunication
                     foreach (var cycle in CoolingCycle.CoolingCycles)
                     {
 
-                        if (any)
-                            WriteStartProject(writer, culture);
                         var outdoorUnit = cycle.OutdoorUnit;
                         // Cycles without an outdoor unit produce no RefSystem, because the unit
                         // tree is walked from the outdoor unit.
                         if (outdoorUnit == null) continue;
+                        if (any)
+                            WriteStartProject(writer, culture);
                         writer.WriteStartElement("RefSystem");
                         writer.WriteAttributeString("ID", cycle.UId.ToString());
                         // The outdoor unit is the root, so it has neither a parent nor a
