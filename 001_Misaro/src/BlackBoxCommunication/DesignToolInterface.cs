@@ -100,12 +100,16 @@ public static class DesignToolInterface {
                 // Reading ends after five zero-byte reads in a row, 100 ms apart; any data resets
                 // the count.
                 int idle = 0; // Wait for <EOF>s because client never closes stream.
+                Decoder decoder = Encoding.UTF8.GetDecoder();
                 while (idle < 5) {
                     data = new byte[256];
                     string input = string.Empty;
 
-                    int count = stream.Read(data, 0, data.Length);
-                    input = Encoding.UTF8.GetString(data, 0, count);
+                    // Until the answer starts, Read waits for it; after that only data at hand is read.
+                    int count = responseBuilder.Length == 0 || stream.DataAvailable ? stream.Read(data, 0, data.Length) : 0;
+                    char[] chars = new char[decoder.GetCharCount(data, 0, count)];
+                    decoder.GetChars(data, 0, count, chars, 0);
+                    input = new string(chars);
                     responseBuilder.Append(input);
 
                     // Evaluate idle state.
