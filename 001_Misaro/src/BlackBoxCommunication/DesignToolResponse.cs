@@ -1,4 +1,5 @@
 namespace Misaro.BlackBoxCommunication {
+    using System;
     using System.Collections.Generic;
     using System.Linq;
     using System.Text;
@@ -26,7 +27,7 @@ namespace Misaro.BlackBoxCommunication {
             // The UTF-8 preamble decoded as a string is the single byte order mark character; it
             // is stripped so LoadXml sees the markup first.
             var prefix = Encoding.UTF8.GetString(Encoding.UTF8.GetPreamble());
-            if (xml.StartsWith(prefix)) {
+            if (xml.StartsWith(prefix, StringComparison.Ordinal)) {
                 xml = xml.Remove(0, prefix.Length);
             }
 
