@@ -409,9 +409,13 @@ namespace Misaro.Controls
             if (oldCommand != null)
                 RemoveCommand(oldCommand, newCommand);
 
-            // Enabled is not evaluated here. It changes only when the new command raises
-            // CanExecuteChanged.
+            // Enabled is evaluated against the new command right away. Without a command the
+            // button is enabled.
             AddCommand(oldCommand, newCommand);
+            if (newCommand == null)
+                Enabled = true;
+            else
+                CanExecuteChanged(this, EventArgs.Empty);
         }
 
 
