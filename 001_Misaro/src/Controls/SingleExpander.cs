@@ -17,6 +17,16 @@ namespace Misaro.Controls
             _all.Add(this);
             Expanded += SingleExpander_Expanded;
             Unloaded += SingleExpander_Unloaded;
+            Loaded += SingleExpander_Loaded;
+        }
+
+        private void SingleExpander_Loaded(object sender, RoutedEventArgs e)
+        {
+            if (_all.Contains(this))
+                return;
+            _all.Add(this);
+            Expanded += SingleExpander_Expanded;
+            Unloaded += SingleExpander_Unloaded;
         }
 
         private void SingleExpander_Expanded(object sender, RoutedEventArgs e)
