@@ -121,7 +121,7 @@ namespace Misaro.CoolingLoad
 
         public static CLProperty RoomFloorProperty
         {
-            get { return Instance.GetProperty("RoomFloor"); }
+            get { return Instance.GetProperty("FloorBehind"); }
         }
 
         private CLProperty GetProperty(string key)
