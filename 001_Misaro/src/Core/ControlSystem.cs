@@ -321,10 +321,11 @@ namespace Misaro.Core
                     // smaller model is swapped down.
                     if (rc.ControlledItems?.Any() == true)
                     {
+                        var countedSystems = new HashSet<ControlSystem>();
                         foreach (var rc2 in rc.ControlledItems)
                         {
                             var cs = ControlSystems.FirstOrDefault(c => c.RemoteControls.Contains(rc2));
-                            if (cs != null)
+                            if (cs != null && countedSystems.Add(cs))
                             {
                                 unitCount += cs.Cycles.SelectMany(cc => cc.PlotElements.OfType<PlotElementIndoorUnit>())
                                     .Count();
