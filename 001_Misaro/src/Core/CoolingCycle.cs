@@ -528,7 +528,9 @@ namespace Misaro.Core
             var coolingCycle = CoolingCycles[0];
             _currentCycle = null;
             _coolingCycles.RemoveAt(0);
+            coolingCycle.ControlSystem = null;
             CycleRemoved?.Invoke(coolingCycle, new EventArgs());
+            coolingCycle.Cleanup();
             if (createDefaultCycle)
             {
                 // Without this, the list ends up empty and _currentCycle is null until
