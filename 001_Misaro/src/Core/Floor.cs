@@ -1432,12 +1432,10 @@ namespace Misaro.Core
             {
                 PlotElementsAll.ForEach(p => p.PrintStyleEnabled = _printStyleEnabled);
             }
-            else
+
+            foreach (StickyNote note in this.StickyNotes)
             {
-                foreach (StickyNote note in this.StickyNotes)
-                {
-                    note.IsPrintEnabled = _printStyleEnabled;
-                }
+                note.IsPrintEnabled = _printStyleEnabled;
             }
         }
 
