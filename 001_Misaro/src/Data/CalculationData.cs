@@ -167,8 +167,8 @@ namespace Misaro.Data
                 TotalCoolingCapacityCorrected = TotalCoolingCapacityCorrected,
                 TotalHeatingCapacityCorrected = TotalHeatingCapacityCorrected,
                 TotalCoolingSensibleCapacity = TotalCoolingSensibleCapacity,
-                Pipes = null,
-                PlotElements = null,
+                Pipes = new List<IPipe>(),
+                PlotElements = new List<PlotElement>(),
                 Constrains = Constrains
             };
         }
@@ -240,6 +240,7 @@ namespace Misaro.Data
             if (pipeSystemType == null || !Pipes.Any()) return DiameterSet.Empty;
             
             var maxDiameters = Pipes.Where(p => p.PipeSystemType == pipeSystemType).ToList();
+            if (!maxDiameters.Any()) return DiameterSet.Empty;
             
             // Each diameter is maximised on its own, so liquid, gas and high-pressure gas maxima
             // can come from different pipes.
