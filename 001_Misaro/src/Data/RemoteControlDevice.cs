@@ -136,7 +136,7 @@ namespace Misaro.Data
             }
         }
 
-        public HashSet<CoolingCycle> Cycles => new HashSet<CoolingCycle>();
+        public HashSet<CoolingCycle> Cycles { get; } = new HashSet<CoolingCycle>();
 
 
         #endregion
@@ -338,6 +338,10 @@ namespace Misaro.Data
 
         public void Cleanup()
         {
+            if (RCAddress != null && !RCAddress.IsEmpty)
+            {
+                RCAddress.Dispose();
+            }
             RCAddress = null;
             // Until this runs, the instance stays listed in AllInstances.
             if (_all.Contains(this))
