@@ -228,7 +228,9 @@ namespace Misaro.Data {
                 // so a swap never leaves either unit in swapping mode.
                 SwappingMode = true;
                 other.Address = Address;
-                Address = address;
+                if( other.Address == Address ) {
+                    Address = address;
+                }
                 other.SwappingMode = otherSwappingMode;
                 SwappingMode = thisSwappingMode;
                 return true;
@@ -315,7 +317,9 @@ namespace Misaro.Data {
         #endregion
 
         ~UnitAddress() {
-            Dispose();
+            if( _session == _currentSession ) {
+                Dispose();
+            }
         }
 
         static IEnumerable<uint> GetFreeAddressesOfRange( uint controlSystemId, LesSeries series, AddressType adressType ) {
@@ -349,7 +353,8 @@ namespace Misaro.Data {
 
         public static void ChangeControlSystem( uint newControlSystemId, IEnumerable<UnitAddress> addressesToChange ) {
             foreach( var rangeGroup in addressesToChange.GroupBy( a => a.AddressType ) ) {
-                var freeInNextBus = GetFreeAddressesOfRange( newControlSystemId, LesSeries.VRF, rangeGroup.Key ).ToList();
+                var takenInNextBus = new HashSet<uint>( GetAll( newControlSystemId, LesSeries.VRF ).Select( a => a.Address ) );
+                var freeInNextBus = GetFreeAddressesOfRange( newControlSystemId, LesSeries.VRF, rangeGroup.Key ).Where( adr => !takenInNextBus.Contains( adr ) ).ToList();
                 var devicesInCurrentList = rangeGroup.ToList();
                 // A group that does not fit is left on its old bus while other groups still move,
                 // so the move can be partial.
