@@ -176,13 +176,15 @@ namespace Misaro.Dialogs
             this.Title = $"{Properties.Resources.Translation_Properties} {Properties.Resources.Translation_OutdoorUnit}";
             textBlockSeries.Text = $"{UnitData.Series} - {Properties.Resources.Translation_Series}";
 
+            // ValueChanged is held back while the range and Value are restored (raising Minimum
+            // already moves Value), so the model list is refilled only once the check box is set
+            // as well.
+            sliderCapacityMultiplier.ValueChanged -= sliderCapacityMultiplier_ValueChanged;
             sliderCapacityMultiplier.Maximum = UnitData.CustomCapacityMultiplierMax;
             sliderCapacityMultiplier.Minimum = UnitData.CustomCapacityMultiplierMin;
 
             if (_peOU.HasCustomCapacityMultiplier)
             {
-                // Setting Value raises ValueChanged, which already refills the model list with the
-                // values as they stand here.
                 sliderCapacityMultiplier.Value = _peOU.CustomCapacityMultiplier;
                 cbCapacityMultiplier.IsChecked = true;
             }
@@ -191,6 +193,8 @@ namespace Misaro.Dialogs
                 sliderCapacityMultiplier.Value = UnitData.CustomCapacityMultiplierMin;
                 cbCapacityMultiplier.IsChecked = false;
             }
+            sliderCapacityMultiplier.ValueChanged += sliderCapacityMultiplier_ValueChanged;
+            tbSliderValue.Content = sliderCapacityMultiplier.Value.ToString("0.00");
 
             // Set only after the check box has been restored. Restoring a stored custom multiplier
             // therefore raises Checked without asking the question, and later user clicks ask it.
@@ -342,7 +346,7 @@ namespace Misaro.Dialogs
         /// </summary>
         private void PopulateAccessories()
         {
-            if (_peOU?.UnitProperties?.UnitAccessories == null)
+            if (_peOU == null || _unitData?.UnitAccessories == null)
             {
                 return;
             }
@@ -353,11 +357,11 @@ namespace Misaro.Dialogs
             var oldAccessoryItems = AccessoryItems;
             AccessoryItems = new ObservableCollection<UnitAccessoryItem>();
 
-            if (_peOU.UnitProperties.UnitAccessories.Any())
+            if (_unitData.UnitAccessories.Any())
             {
                 if (oldAccessoryItems != null)
                 {
-                    foreach (var accessory in _peOU.UnitProperties.UnitAccessories)
+                    foreach (var accessory in _unitData.UnitAccessories)
                     {
                         AccessoryItems.Add(new UnitAccessoryItem(accessory)
                         {
@@ -367,7 +371,7 @@ namespace Misaro.Dialogs
                 }
                 else
                 {
-                    foreach (var accessory in _peOU.UnitProperties.UnitAccessories)
+                    foreach (var accessory in _unitData.UnitAccessories)
                     {
                         AccessoryItems.Add(new UnitAccessoryItem(accessory)
                         {
