@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System;
 using System.Linq;
+using BelmeVan.Forms;
 using Misaro.Core;
 using Misaro.Data;
 using Misaro.Plot;
@@ -27,7 +28,10 @@ namespace Misaro.Documents
 			else
 			{
 				csv = PartListBuilder.CreateCsv(CoolingCycle.CoolingCycles.ToArray(), PartListBuilder.DefaultOptions);
-				csv.WriteToFile(filename);
+				if (!csv.WriteToFile(filename))
+				{
+					MsgBox.ShowError(Properties.Resources.Error_writeFile);
+				}
 				return;
 			}
 			foreach (var element in ControlSystem.ControlSystems)
@@ -119,7 +123,10 @@ namespace Misaro.Documents
 					csv.AddEmptyRow();
 				}
 			}
-			csv.WriteToFile(filename);
+			if (!csv.WriteToFile(filename))
+			{
+				MsgBox.ShowError(Properties.Resources.Error_writeFile);
+			}
 		}
 
 		/// <summary>
