@@ -309,7 +309,7 @@ namespace Misaro.Documents
                             if (iDunit.AdaptedUnit != null)
                             {
                                 PartListItemData.AddItem(ProductCategories.IndoorUnits, iDunit.AdaptedUnit.FullName,
-                                    ((IExportable)indoorUnit).Sap);
+                                    ((IExportable)iDunit.AdaptedUnit).Sap);
                             }
 
                             if (iDunit.HasOwnRC() && iDunit.RC.HasData())
