@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using BelmeVan.Forms;
 using Misaro.Core;
 using Misaro.Data;
 
@@ -102,7 +103,11 @@ namespace Misaro.Documents
 
 		public void Export(string outputFile)
 		{
-			Merge(GetRtfFileNames(), outputFile);
+			var files = GetRtfFileNames();
+			if (files.Count > 0 && !Merge(files, outputFile))
+			{
+				MsgBox.ShowError(Properties.Resources.Error_writeFile);
+			}
 		}
 
 		private IList<string> GetRtfFileNames()
