@@ -22,7 +22,7 @@ namespace Misaro.Documents
             var csvDoc = new CsvDocument();
 
             if (options.HasFlag(StockExportOptions.AddQuotes))
-                csvDoc.AddQuotes = false;
+                csvDoc.AddQuotes = true;
 
             // Category titles are looked up under "ProductCategory_" plus the enum name. A missing
             // key gives null, which CsvDocument writes as "NULL".
