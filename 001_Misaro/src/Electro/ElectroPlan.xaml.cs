@@ -206,12 +206,13 @@ namespace Misaro.Electro
             // group or row context.
             EIndoorUnit gui = indoor.Children.Count == 0 ? new EIndoorUnit(unit, true) : new EIndoorUnit(unit, true, _prevRemoteGroup, isFirstInRow, hasAdaptedPowerLastInRow);
 
-            // Group 0 is never closed here. The last unit closes its own group; otherwise the
-            // previous unit is closed when this unit's group differs.
+            // Group 0 is never closed here. The previous unit is closed when this unit's group
+            // differs, and the last unit also closes its own group.
             if (unit.RC.Group != 0)
             {
                 if (isLast)
                 {
+                    SetIndoorGroupEnd((int)unit.RC.Group);
                     gui.IsGroupEnd = true;
                 }
                 else
@@ -414,7 +415,7 @@ namespace Misaro.Electro
             // Only the last child is checked, and only when it is an EIndoorUnit with a non-zero
             // group that differs from the given one. Passing 0 closes any open group before a
             // controller, box or bus remote is appended.
-            if (indoor.Children.Count > 1)
+            if (indoor.Children.Count > 0)
             {
                 EIndoorUnit eUnit = indoor.Children[indoor.Children.Count - 1] as EIndoorUnit;
 
