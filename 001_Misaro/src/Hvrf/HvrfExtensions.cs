@@ -26,6 +26,7 @@ namespace Misaro.Hvrf
                 return false;
             }
 
+            bool hasIndoorUnit = false;
             foreach (PlotElement element in cycle.PlotElements)
             {
                 if (element is PlotElementBC bc)
@@ -34,7 +35,12 @@ namespace Misaro.Hvrf
                 }
                 else if (element is PlotElementIndoorUnit unit)
                 {
-                    return unit.UnitProperties.PipeSystemType == Data.PipeSystemType.Water;
+                    if (unit.UnitProperties.PipeSystemType == Data.PipeSystemType.Water)
+                    {
+                        return true;
+                    }
+
+                    hasIndoorUnit = true;
                 }
                 else if (element is PlotElementHydroUnit hydroUnit)
                 {
@@ -54,8 +60,8 @@ namespace Misaro.Hvrf
                 }
             }
 
-            // When nothing decided, Y gives false, while R2 and None give null (undetermined).
-            if (cycle.Series == OutdoorUnitSeries.Y)
+            // When nothing decided, Y or a cycle with only non-water indoor units gives false, while R2 and None give null (undetermined).
+            if (cycle.Series == OutdoorUnitSeries.Y || hasIndoorUnit)
             {
                 return false;
             }
