@@ -153,11 +153,11 @@ namespace Misaro {
             AddPointsToCollection3d(points, topVertices);
             AddPointsToCollection3d(points, bottomVertices);
 
-            // The branches differ only in winding order. The test holds exactly when the axis has
-            // a Z component below -0.5, since |Z+v|² = |v|² + 2·v.Z + 1. For example, v = (0,0,-1)
-            // gives 0 < 1 and takes this branch, while v = (0,0,-0.4) gives 0.6 > 0.4 and takes
-            // the other.
-            if ((perpendicularVector + v).Length < v.Length) {
+            // The branches differ only in winding order. The rotation turns +Z onto the axis and
+            // keeps the winding, except for an axis straight down: there the cross product is zero,
+            // nothing is rotated and the second ring lies below the first. For example, v = (0,0,-1)
+            // and v = (0,0,-0.4) take this branch, while v = (3,0,-4) does not.
+            if (v.X == 0 && v.Y == 0 && v.Z < 0) {
                 //Bottom
                 for (int i = 0; i <= verticesCount - 2; i++) {
                     mesh.TriangleIndices.Add(0);
@@ -176,7 +176,7 @@ namespace Misaro {
                 }
 
                 //Side 2
-                for (int i = verticesCount + 1; i <= verticesCount + verticesCount; i++) {
+                for (int i = verticesCount + 1; i <= verticesCount + verticesCount - 2; i++) {
                     mesh.TriangleIndices.Add(verticesCount);
                     mesh.TriangleIndices.Add(i + 1);
                     mesh.TriangleIndices.Add(i);
@@ -200,7 +200,7 @@ namespace Misaro {
                 }
 
                 //Side 2
-                for (int i = verticesCount + 1; i <= verticesCount + verticesCount; i++) {
+                for (int i = verticesCount + 1; i <= verticesCount + verticesCount - 2; i++) {
                     mesh.TriangleIndices.Add(verticesCount);
                     mesh.TriangleIndices.Add(i);
                     mesh.TriangleIndices.Add(i + 1);
