@@ -1283,21 +1283,26 @@ namespace Misaro.Plot
             // pushed back inside from the left, top, right and bottom.
             if (ParentFloor != null && HitTestHelper.HitTestAndGetDetail(ParentFloor, HitTestArea, typeof(Floor)) != IntersectionDetail.FullyContains)
             {
+                // ActualWidth and ActualHeight are the unrotated size, so after a 90 or 270 degree
+                // turn the box on the floor is ActualHeight wide and ActualWidth high.
+                bool swapped = RotationAngle == 90 || RotationAngle == 270;
+                double boxWidth = swapped ? ActualHeight : ActualWidth;
+                double boxHeight = swapped ? ActualWidth : ActualHeight;
                 if (X < 0)
                 {
                     X = 0;
                 }
-                if (!double.IsNaN(ActualWidth) && !double.IsNaN(ParentFloor.ActualWidth) && X + ActualWidth > ParentFloor.ActualWidth)
+                if (!double.IsNaN(boxWidth) && !double.IsNaN(ParentFloor.ActualWidth) && X + boxWidth > ParentFloor.ActualWidth)
                 {
-                    X = ParentFloor.ActualWidth - ActualWidth;
+                    X = ParentFloor.ActualWidth - boxWidth;
                 }
                 if (Y < 0)
                 {
                     Y = 0;
                 }
-                if (!double.IsNaN(ActualWidth) && !double.IsNaN(ParentFloor.ActualHeight) && Y + ActualWidth > ParentFloor.ActualHeight)
+                if (!double.IsNaN(boxHeight) && !double.IsNaN(ParentFloor.ActualHeight) && Y + boxHeight > ParentFloor.ActualHeight)
                 {
-                    Y = ParentFloor.ActualHeight - ActualWidth;
+                    Y = ParentFloor.ActualHeight - boxHeight;
                 }
 
             }
