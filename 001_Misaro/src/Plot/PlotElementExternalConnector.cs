@@ -588,7 +588,7 @@ namespace Misaro.Plot
 
                         if (next == null)
                         {
-                            return true;
+                            continue;
                         }
 
                         if (!next.IsValidBranch())
