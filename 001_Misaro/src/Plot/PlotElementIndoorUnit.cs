@@ -85,6 +85,11 @@ namespace Misaro.Plot
 					this._capacityRange = new IndoorCapacityRange(value.MinCapacity, value.MaxCapacity);
 					this._capacityRangeHeating = new IndoorCapacityRange(value.MinHeatingCapacity, value.MaxHeatingCapacity);
 				}
+				else
+				{
+					this._capacityRange = null;
+					this._capacityRangeHeating = null;
+				}
 
 				this.SetImage();
 				this.UpdateContextMenu();
