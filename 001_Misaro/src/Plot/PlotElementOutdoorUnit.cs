@@ -1186,7 +1186,7 @@ namespace Misaro.Plot
 				// The diameter filter is registered while the unit is connected and removed once
 				// it is disconnected.
 				RestrictionManager.PipeDiameterFilterHook filter = PipeFilterCallback;
-				if (RestrictionManager.PipeDiameterFilters != filter)
+				if (RestrictionManager.PipeDiameterFilters?.GetInvocationList().Contains(filter) != true)
 				{
 					RestrictionManager.PipeDiameterFilters += PipeFilterCallback;
 				}
