@@ -86,7 +86,11 @@ namespace Misaro.Plot.Wrapper
                     mapping.ShowDialog();
                     // Cancelling returns before MultiTPieceProperties is assigned, so the old
                     // model stays.
-                    if (mapping.DialogResult != true) return;
+                    if (mapping.DialogResult != true)
+                    {
+                        UpdateUnitsComboBox();
+                        return;
+                    }
                     var requested = mappingItems.Where(m => m.IsOverhang && !m.IsPairedPort
                                                             && m.ConnectedState == PortMappingItemConnectionState.ConnectRequested);
                     foreach (var mappingItem in requested)
