@@ -247,6 +247,11 @@ namespace Misaro.Plot.Wrapper
       private void SetUnit(OutdoorUnitData unit)
       {
          Unit.UnitProperties = unit;
+
+         PopulateAccessories();
+
+         if (AccessoryItems != null)
+            OnUnitAccessoryItemChanged(this, EventArgs.Empty);
       }
 
       #endregion
