@@ -1192,11 +1192,6 @@ namespace Misaro.Plot3D
     private void btnLeft_Click(object sender, RoutedEventArgs e)
     {
       RotateScene(0, 5);
-
-      if (Floors.Visibility == Visibility.Visible)
-        Floors.Visibility = Visibility.Hidden;
-      else
-        Floors.Visibility = Visibility.Visible;
     }
 
     private void btnRight_Click(object sender, RoutedEventArgs e)
