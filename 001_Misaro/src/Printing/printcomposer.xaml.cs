@@ -17,6 +17,22 @@ namespace Misaro.Printing
     /// </summary>
     public class PrintComposer
     {
+        private readonly List<Tuple<bool, bool>> savedFloorStyles = new List<Tuple<bool, bool>>();
+
+        private void RestoreFloorStyles()
+        {
+            int i = 0;
+            foreach (var floor in PlanManager.Instance.Floors)
+            {
+                if (i >= savedFloorStyles.Count)
+                    break;
+                floor.ShowGrid = savedFloorStyles[i].Item1;
+                floor.PrintStyleEnabled = savedFloorStyles[i].Item2;
+                i++;
+            }
+            savedFloorStyles.Clear();
+        }
+
         public List<Visual> CreateVisuals()
         {
             // Page settings
@@ -44,6 +60,10 @@ namespace Misaro.Printing
 
             Rect contentRect = printProps.ContentRect;
             int pageCount = 0;
+
+            savedFloorStyles.Clear();
+            foreach (var floor in PlanManager.Instance.Floors)
+                savedFloorStyles.Add(Tuple.Create(floor.ShowGrid, floor.PrintStyleEnabled));
 
             if (splitPages)
             {
@@ -193,6 +213,7 @@ namespace Misaro.Printing
             // Prints into a fixed file in the application base directory, using an A4 landscape
             // ticket.
             PrintHelper.PrintVisualsAsXpsDocument(CreateVisuals(), "test", AppDomain.CurrentDomain.BaseDirectory + "\\Debug_Print_318c5e0c-ed70-4da9-b31c-9dc28129ddaa.pdf", pt);
+            RestoreFloorStyles();
         }
         public void TestPrint()
         {
@@ -222,6 +243,8 @@ namespace Misaro.Printing
                     }
                     else if (!PrintHelper.PrintVisualsAsXpsDocument(visualsToPrint, PlanManager.Instance.ProjectName, pDialog, null))
                         MsgBox.ShowWarning("Plan konnte nicht gedruckt werden.", Resources.Translation_Warning);
+
+                    RestoreFloorStyles();
                 }
             }
         }
