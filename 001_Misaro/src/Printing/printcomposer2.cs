@@ -100,11 +100,11 @@ namespace Misaro.Printing
                     }
                     else
                     {
-                        double horizontalVisualNormalization = ds.Width / contentRect.Width;
-                        viewboxHeight = 1d * horizontalVisualNormalization;
-                        viewboxWidth = (areaAroundAllPagesRatio / floorRatio) * horizontalVisualNormalization;
+                        double verticalVisualNormalization = ds.Height / contentRect.Height;
+                        viewboxHeight = 1d * verticalVisualNormalization;
+                        viewboxWidth = (pageRatio / floorRatio) * verticalVisualNormalization;
                         viewboxTop = 0d;
-                        viewboxLeft = 0.5 * (1-(ds.Width / contentRect.Width));
+                        viewboxLeft = 0.5 * (1 - (areaAroundAllPagesRatio / floorRatio));
                     }
 
                     VisualBrush vbCover = new VisualBrush(floor)
@@ -316,8 +316,8 @@ namespace Misaro.Printing
                         // Höhere Darstellung
                         double viewHeight = (1d / rows);
                         double viewWidth = (pageRatio / floorRatio) * viewHeight;
-                        int startX = 0;
-                        int startY = 0;
+                        double startX = printProps.Overlap / printProps.ContentRect.Width * viewWidth;
+                        double startY = (printProps.Overlap / printProps.ContentRect.Height) * viewHeight;
                         double width = areaAroundAllPages_size.Width / cols;
                         // Negative when the composed area is wider than the floor. It centres the
                         // floor horizontally across the columns.
@@ -335,13 +335,13 @@ namespace Misaro.Printing
                                     BorderBrush = Brushes.Black
                                 };
 
-                                int horizontalOverlap;
+                                double horizontalOverlap;
                                 if (col > 0 && col < cols - 1)
                                     horizontalOverlap = 2 * startX;
                                 else
                                     horizontalOverlap = startX;
 
-                                int verticalOverlap;
+                                double verticalOverlap;
                                 if (row > 0 && row < rows - 1)
                                     verticalOverlap = 2 * startY;
                                 else
