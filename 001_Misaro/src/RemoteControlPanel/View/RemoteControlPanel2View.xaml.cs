@@ -450,7 +450,10 @@ namespace Misaro.RemoteControlPanel.View
     {
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            return value is bool visible && visible ? 50 : 0;
+            var height = value is bool visible && visible ? 50.0 : 0.0;
+            if (targetType == typeof(GridLength))
+                return new GridLength(height);
+            return height;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
