@@ -172,7 +172,7 @@ namespace Misaro.Tools
 
         public virtual void OnFloorMouseLeftUp(Floor floor, MouseEventArgs e)
         {
-            if (e.OriginalSource == this)
+            if (e.OriginalSource == floor)
             {
                 floor.UnselectAllElements();
             }
