@@ -73,9 +73,8 @@ namespace Misaro.Tools
                                 {
                                     iu.RC.RCData = d;
                                     placed = true;
-                                    // This leaves the whole group loop, so later groups are
-                                    // skipped. The standalone round still runs.
-                                    break;
+                                    // Move on to the next group; the standalone round still runs.
+                                    continue;
                                 }
                             }
                         }
