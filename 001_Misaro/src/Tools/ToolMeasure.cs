@@ -411,8 +411,11 @@ namespace Misaro.Tools
         {
             base.OnFloorMouseLeftDown(floor, e);
 
-            _posStart = e.GetPosition(floor);
-            _posStartValid = true;
+            if (!_isMeasuring)
+            {
+                _posStart = e.GetPosition(floor);
+                _posStartValid = true;
+            }
             _canStartMeasuring = true;
         }
 
