@@ -72,7 +72,7 @@ namespace Misaro.Tools
                 // ports.
                 if (newStartPort == newTargetPort)
                 {
-                    if (GetPortWithMinDistance(newStartPort, new ConnectionPort[] { startPortConnTmp, targetPortConnTmp }, null) == newStartPort)
+                    if (GetPortWithMinDistance(newStartPort, new ConnectionPort[] { startPortConnTmp, targetPortConnTmp }, null) == startPortConnTmp)
                     {
                         floor.AddPlotConnector(startPortConnTmp.ConnectTo(newStartPort));
                         ConnectionPort excludePort = GetPortWithMinDistance(targetPortConnTmp, new ConnectionPort[] { TElementTmp.PortIn, TElementTmp.PortOut1, TElementTmp.PortOut2 }, new ConnectionPort[] { newStartPort });
