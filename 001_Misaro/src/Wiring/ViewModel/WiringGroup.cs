@@ -8,7 +8,7 @@ namespace Misaro.Wiring.ViewModel
 {
     /// <summary>
     /// Indoor units drawn as one group. It listens to the static RenderBoundsChanged event from the
-    /// moment it is constructed.
+    /// moment it is constructed until Cleanup is called.
     /// </summary>
     public class WiringGroup : INotifyPropertyChanged
     {
@@ -67,6 +67,7 @@ namespace Misaro.Wiring.ViewModel
         /// </summary>
         public void Cleanup()
         {
+            WiringElement.RenderBoundsChanged -= WiringElement_RenderBoundsChanged;
             while (Elements.Any())
             {
                 WiringElementIndoorUnit wiringElementIndoorUnit = Elements.First();
