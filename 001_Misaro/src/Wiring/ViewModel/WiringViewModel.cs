@@ -260,6 +260,7 @@ namespace Misaro.Wiring.ViewModel
         private void WindowMain_ControlSystemClicked(object sender, ItemEventArgs<ControlSystem> e)
         {
             CleanupCycles();
+            IsEmptyCycle = false;
             InitializeSystemControls();
         }
     }
