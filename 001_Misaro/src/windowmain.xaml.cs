@@ -1446,16 +1446,16 @@ namespace Misaro
         private void Help_Executed(object sender, ExecutedRoutedEventArgs e)
         {
             var fileUri = new Uri(KlimaConfig.HelpFile);
-            if (File.Exists(fileUri.AbsolutePath))
+            if (File.Exists(fileUri.LocalPath))
             {
-                Process.Start(fileUri.AbsolutePath);
+                Process.Start(fileUri.LocalPath);
             }
         }
 
         private void Help_CanExecute(object sender, CanExecuteRoutedEventArgs e)
         {
             var fileUri = new Uri(KlimaConfig.HelpFile);
-            e.CanExecute = File.Exists(fileUri.AbsolutePath);
+            e.CanExecute = File.Exists(fileUri.LocalPath);
         }
 
         private void New_Executed(object sender, ExecutedRoutedEventArgs e)
