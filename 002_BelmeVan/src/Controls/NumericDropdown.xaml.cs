@@ -165,6 +165,11 @@ namespace BelmeVan.Controls
         /// </summary>
         private bool _cmb1LoadedOncy = false;
         private bool _cmb2LoadedOncy = false;
+        /// <summary>
+        /// True while SetNumericValue moves the toggle and the combos, so their handlers neither
+        /// reparse nor raise ValueChanged for a value that was set from code.
+        /// </summary>
+        private bool _isSettingValue = false;
 
         /// <summary>
         /// Event, welcher bei einer Änderung des Wertes informiert.
@@ -199,7 +204,7 @@ namespace BelmeVan.Controls
                 {
                     control.SetImage(control._imgActive, control.ImageSourceActive);
                 }
-                else if (e.Property.Name == "NumericValueProperty")
+                else if (e.Property.Name == "NumericValue")
                 {
                     control.SetNumericValue();
                 }
@@ -261,10 +266,12 @@ namespace BelmeVan.Controls
         /// </summary>
         private void SetNumericValue()
         {
-            // Changing IsChecked raises Checked or Unchecked. Those handlers reparse the value
-            // from the combos before the new selections below are applied.
-            toggleButtonSign.IsChecked = Math.Sign(NumericValue) == -1;
-            double dAbsC = Math.Abs(NumericValue);
+            // Changing IsChecked and the selections raises Checked, Unchecked and SelectionChanged,
+            // whose handlers return at once while _isSettingValue is set.
+            _isSettingValue = true;
+            double value = NumericValue;
+            toggleButtonSign.IsChecked = Math.Sign(value) == -1;
+            double dAbsC = Math.Abs(value);
             UInt32 iAbsIntPart = Convert.ToUInt32(Math.Truncate(dAbsC));
             // Rounding can give 100, for example 1.999 gives whole part 1 and hundredths 100. The
             // item is selected only if 100 is in the list.
@@ -280,6 +287,7 @@ namespace BelmeVan.Controls
             {
                 cmbValue2.SelectedValue = iAbsDecPart;
             }
+            _isSettingValue = false;
         }
 
         /// <summary>
@@ -331,12 +339,14 @@ namespace BelmeVan.Controls
 
         private void ToggleButton_Checked(object sender, RoutedEventArgs e)
         {
+            if (_isSettingValue) return;
             ParseNumericValue();
             ValueChanged(this, EventArgs.Empty);
         }
 
         private void ToggleButton_Unchecked(object sender, RoutedEventArgs e)
         {
+            if (_isSettingValue) return;
             ParseNumericValue();
             ValueChanged(this, EventArgs.Empty);
         }
@@ -397,25 +407,29 @@ namespace BelmeVan.Controls
             {
                 // Whole part plus hundredths, for example 3 and 46 give 3.46. The sign is applied
                 // afterwards.
-                NumericValue = (UInt32)cmbValue1.SelectedValue + ((UInt32)cmbValue2.SelectedValue) / 100d;
+                double value = (UInt32)cmbValue1.SelectedValue + ((UInt32)cmbValue2.SelectedValue) / 100d;
 
                 if (toggleButtonSign.IsChecked == true)
                 {
-                    // This sets NumericValue a second time, so the property-changed callback runs
-                    // twice per parse.
-                    NumericValue *= -1;
+                    // The sign is applied before NumericValue is set, so the property-changed
+                    // callback runs once per parse.
+                    value *= -1;
                 }
+
+                NumericValue = value;
             }
         }
 
         private void cmbValue1_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
+            if (_isSettingValue) return;
             ParseNumericValue();
             ValueChanged(this, EventArgs.Empty);
         }
 
         private void cmbValue2_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
+            if (_isSettingValue) return;
             ParseNumericValue();
             ValueChanged(this, EventArgs.Empty);
         }
