@@ -100,10 +100,9 @@ namespace BelmeVan.Controls
 
         private void cb_CanExecute(object sender, CanExecuteRoutedEventArgs e)
         {
-            // Pasted text is checked as appended to the end, not at the caret or in place of the
-            // selection. Text that is valid there may still produce an invalid result at the
+            // Pasted text is checked as it would look after it replaces the selection at the
             // caret.
-            bool canExecute = Clipboard.ContainsText() && IsTextAllowed(this.Text + Clipboard.GetText());
+            bool canExecute = Clipboard.ContainsText() && IsTextAllowed(this.Text.Remove(this.SelectionStart, this.SelectionLength).Insert(this.SelectionStart, Clipboard.GetText()));
             e.CanExecute = canExecute;
             e.Handled = !canExecute;
         }
