@@ -45,6 +45,13 @@ namespace BelmeVan.Documents
         static string _viewer = string.Empty;
 
         private static Process _viewerProcess;
+
+        private delegate IntPtr DdeCallback(UInt32 uType, UInt32 uFmt, IntPtr hConv, IntPtr hsz1, IntPtr hsz2, IntPtr hData, IntPtr dwData1, IntPtr dwData2);
+        private static readonly DdeCallback _ddeCallback = DdeCallbackProc;
+        private static IntPtr DdeCallbackProc(UInt32 uType, UInt32 uFmt, IntPtr hConv, IntPtr hsz1, IntPtr hsz2, IntPtr hData, IntPtr dwData1, IntPtr dwData2)
+        {
+            return IntPtr.Zero;
+        }
         #endregion
 
         #region Properties
@@ -211,8 +218,8 @@ namespace BelmeVan.Documents
             try
             {
                 UInt32 idInst;
-                // The window handle is passed in the callback argument slot.
-                DdeInitialize(out idInst, new IntPtr(hwnd), IntPtr.Zero, IntPtr.Zero);
+                // A static callback delegate is passed in the callback argument slot.
+                DdeInitialize(out idInst, Marshal.GetFunctionPointerForDelegate(_ddeCallback), IntPtr.Zero, IntPtr.Zero);
                 string service = "acroview"; //just in case
                 // For a viewer major version of 10 or higher the service name carries a letter and
                 // the version, e.g. "AcroViewR11"; otherwise "acroview" is used.
