@@ -357,12 +357,16 @@ namespace BelmeVan.Printing {
                 // A leftover file that cannot be deleted stops the export before any writing.
                 return false;
             }
-            using (var fileStream = new FileStream(xpsFilePath, FileMode.Create)) {
-                File.SetAttributes(xpsFilePath, FileAttributes.Hidden);
-                // Rewound because the stream was left at its end after the package was written.
-                ms.Position = 0;
-                ms.CopyTo(fileStream);
-                fileStream.Close();
+            try {
+                using (var fileStream = new FileStream(xpsFilePath, FileMode.Create)) {
+                    File.SetAttributes(xpsFilePath, FileAttributes.Hidden);
+                    // Rewound because the stream was left at its end after the package was written.
+                    ms.Position = 0;
+                    ms.CopyTo(fileStream);
+                    fileStream.Close();
+                }
+            } catch (Exception) {
+                return false;
             }
             XpsConverter.Convert(xpsFilePath);
             if (File.Exists(pdfFilePath)) {
@@ -444,18 +448,24 @@ namespace BelmeVan.Printing {
                             doc.CoreDocumentProperties.Identifier = description;
                             doc.CoreDocumentProperties.Subject = description;
                             // Page sizes are set on the pages read back from the same package.
-                            if (doc.FixedDocumentSequenceReader?.FixedDocuments != null) {
-                                foreach (var documentReader in doc.FixedDocumentSequenceReader.FixedDocuments) {
-                                    foreach (var page in documentReader.FixedPages.OfType<FixedPage>()) {
+                            var sequence = doc.GetFixedDocumentSequence();
+                            // PageContent holds a loaded page only weakly, so the resized pages are
+                            // kept here until the hook has shown them.
+                            var sizedPages = new List<FixedPage>();
+                            if (sequence != null) {
+                                foreach (var documentReference in sequence.References) {
+                                    foreach (var page in documentReference.GetDocument(false).Pages.Select(p => p.GetPageRoot(false))) {
                                         page.Width = pageSize.Width;
                                         page.Height = pageSize.Height;
+                                        sizedPages.Add(page);
                                     }
                                 }
                             }
                             // The hook runs synchronously while the package is open. The document
                             // must be used, for example shown modally, before the hook returns,
                             // because the package is closed and unregistered afterwards.
-                            showDialogHook(doc.GetFixedDocumentSequence()!);
+                            showDialogHook(sequence!);
+                            GC.KeepAlive(sizedPages);
                         } else {
                             return false;
                         }
