@@ -228,6 +228,7 @@ namespace Misaro.Core
             Current = null;
             ControlSystems.RemoveAt(0);
             ControlSystemRemoved?.Invoke(c, new EventArgs());
+            c.Cleanup();
             AutoSetCurrent();
         }
 
