@@ -342,7 +342,8 @@ namespace Misaro.Data {
             foreach( var rangeGroup in addressesByRange ) {
                 // Only the VRF series is checked. Null entries are skipped. Each type's group must
                 // fit into its own free count.
-                int freeCount = GetFreeAddressesOfRange( controlSystem, LesSeries.VRF, rangeGroup.Key ).Count();
+                var takenOnBus = new HashSet<uint>( GetAll( controlSystem, LesSeries.VRF ).Select( a => a.Address ) );
+                int freeCount = GetFreeAddressesOfRange( controlSystem, LesSeries.VRF, rangeGroup.Key ).Count( adr => !takenOnBus.Contains( adr ) );
                 if( freeCount < rangeGroup.Count() ) {
                     return false;
                 }
