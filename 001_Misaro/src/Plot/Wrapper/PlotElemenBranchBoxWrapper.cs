@@ -86,7 +86,11 @@ namespace Misaro.Plot.Wrapper
                     mapping.ShowDialog();
                     // Cancelling returns before the model is assigned, so the unit keeps its old
                     // model.
-                    if (mapping.DialogResult != true) return;
+                    if (mapping.DialogResult != true)
+                    {
+                        UpdateUnitsComboBox();
+                        return;
+                    }
                     var requested = mappingItems.Where(m => m.IsOverhang && !m.IsPairedPort
                                                             && m.ConnectedState == PortMappingItemConnectionState.ConnectRequested);
                     foreach (var mappingItem in requested)
