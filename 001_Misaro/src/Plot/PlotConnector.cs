@@ -836,6 +836,10 @@ namespace Misaro.Plot
             {
                 DataPanel.Bends = count - 2;
             }
+            else
+            {
+                DataPanel.Bends = 0;
+            }
 
             AlignDataPanel(DataPanel, startElement, targetElement, figure);
 
