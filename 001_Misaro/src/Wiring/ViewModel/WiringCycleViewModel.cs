@@ -334,6 +334,14 @@ namespace Misaro.Wiring.ViewModel
 			RemoteControlDevice.GroupChanged -= RemoteControlDevice_DataChanged;
 			WiringElementIndoorUnit.AnyUnitAccessoriesCollectionChanged -= WiringElementIndoorUnit_AnyUnitAccessoriesCollectionChanged;
 			Schematics?.Clear();
+			if (Groups?.Any() == true)
+			{
+				foreach (WiringGroup group in Groups)
+				{
+					group.Cleanup();
+				}
+				Groups.Clear();
+			}
 			if (Elements != null)
 			{
 				foreach (WiringElement element in Elements)
