@@ -11,9 +11,7 @@ namespace Misaro.Tests
 {
     public class DesignToolTests
     {
-        // Every answer starts with the byte order mark, as the design tool's UTF-8 answer does:
-        // DesignToolResponse's culture-sensitive StartsWith("\uFEFF") is true for any text, so it
-        // removes the first character also from an answer without one (reported to the lead).
+        // Every answer starts with the byte order mark, as the design tool's UTF-8 answer does.
         private const string Bom = "\uFEFF";
 
         private static string[] NotGoodKeys(System.Collections.Generic.Dictionary<string, DTCheckValue> checks)
@@ -96,6 +94,10 @@ namespace Misaro.Tests
             var noResult = new DesignToolResponse("", Bom + "<DT><Project>" + refSystem + "</Project></DT>");
             Assert.Equal(0, noResult.ErrorCode);
             Assert.Single(noResult.RefSystems);
+
+            // An answer without the byte order mark keeps its first character and is read too.
+            var withoutBom = new DesignToolResponse("", "<DT><Project><Result ErrorCode=\"7\"/>" + refSystem + "</Project></DT>");
+            Assert.Equal(7, withoutBom.ErrorCode);
         }
 
         /// <summary>
