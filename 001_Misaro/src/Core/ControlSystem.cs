@@ -228,6 +228,7 @@ namespace Misaro.Core
             Current = null;
             ControlSystems.RemoveAt(0);
             ControlSystemRemoved?.Invoke(c, new EventArgs());
+            c.Cleanup();
             AutoSetCurrent();
         }
 
@@ -321,10 +322,11 @@ namespace Misaro.Core
                     // smaller model is swapped down.
                     if (rc.ControlledItems?.Any() == true)
                     {
+                        var countedSystems = new HashSet<ControlSystem>();
                         foreach (var rc2 in rc.ControlledItems)
                         {
                             var cs = ControlSystems.FirstOrDefault(c => c.RemoteControls.Contains(rc2));
-                            if (cs != null)
+                            if (cs != null && countedSystems.Add(cs))
                             {
                                 unitCount += cs.Cycles.SelectMany(cc => cc.PlotElements.OfType<PlotElementIndoorUnit>())
                                     .Count();

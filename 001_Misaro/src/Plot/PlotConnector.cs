@@ -836,6 +836,10 @@ namespace Misaro.Plot
             {
                 DataPanel.Bends = count - 2;
             }
+            else
+            {
+                DataPanel.Bends = 0;
+            }
 
             AlignDataPanel(DataPanel, startElement, targetElement, figure);
 
@@ -965,6 +969,10 @@ namespace Misaro.Plot
                 if (count > 2)
                 {
                     DataPanel.Bends = count - 2;
+                }
+                else
+                {
+                    DataPanel.Bends = 0;
                 }
             }
 
