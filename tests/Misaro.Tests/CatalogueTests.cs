@@ -10,7 +10,7 @@ using Xunit;
 namespace Misaro.Tests
 {
     /// <summary>
-    /// Issue 4: the parts of the unit catalogue path that load under Mono. ElementSharedData has a
+    /// The parts of the unit catalogue path that load under Mono. ElementSharedData has a
     /// Size3D property, so UnitDataProvider.BuildUnits, the unit data classes, CalculationData
     /// (List&lt;PlotElement&gt;), CapacityRange.Create / IsInRange (OutdoorUnitData) and
     /// UnitAddress instances (PlanManager) cannot run here; of Units.xml only the embedded resource

@@ -10,7 +10,7 @@ using Xunit;
 namespace Misaro.Tests
 {
     /// <summary>
-    /// The CSV and RTF export (issue 10). PartListBuilder and ExportDocument do not load under
+    /// The CSV and RTF export. PartListBuilder and ExportDocument do not load under
     /// Mono (Brush fields, ControlSystem's static constructor), so the CSV is checked through
     /// CsvDocument, which ExportDocument fills row by row and writes.
     /// </summary>

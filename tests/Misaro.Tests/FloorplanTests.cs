@@ -10,7 +10,7 @@ using Xunit;
 namespace Misaro.Tests
 {
     /// <summary>
-    /// Issue 5, the room plan: the parts of its path that load under Mono. FPManager (an
+    /// The room plan: the parts of its path that load under Mono. FPManager (an
     /// FPPropertiesWindow field), FootPrint, Wall, RoomDrawing and the FP tools are WPF controls
     /// and shapes, so writing and reading a RoomPlan node and a room's cooling load cannot run
     /// here; the cooling-load mapping they rest on (CoolingLoadManager, CLPropertyItem) does.

@@ -9,7 +9,7 @@ using Xunit;
 namespace Misaro.Tests
 {
     /// <summary>
-    /// Issue 3: the helpers and Properties, through the first-commit code that uses them.
+    /// The helpers and Properties, through the first-commit code that uses them.
     /// ControlSystem and CoolingCycle (UidHelper) touch PresentationCore/-Framework and cannot
     /// run under Mono; DuctData takes the same UidHelper path and does load. The backup naming
     /// (FileHelper through BackupManager/BackupFileItem) is covered in PlanFileTests.

@@ -6,7 +6,7 @@ using Xunit;
 namespace Misaro.Tests
 {
     /// <summary>
-    /// Issues 6 and 7, the plan: the parts that load under Mono. ControlSystem's static
+    /// The plan: the parts that load under Mono. ControlSystem's static
     /// constructor hooks Floor's events and Floor is a Canvas, so no control system can be created
     /// or removed here; CoolingCycle's constructor hooks PlotElement (a Control) and Floor, and
     /// PlanManager (IsAllowedAddress, the M-NET sums) and PlanValidator.CanPlace* (unit data with
