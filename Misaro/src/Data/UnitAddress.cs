@@ -323,8 +323,9 @@ namespace Misaro.Data {
         }
 
         static IEnumerable<uint> GetFreeAddressesOfRange( uint controlSystemId, LesSeries series, AddressType adressType ) {
-            // Only units of the same AddressType count as taken here.
-            var all = new HashSet<uint>( GetAll( controlSystemId, series ).Where( a => a.AddressType == adressType ).Select( a => a.Address ) );
+            // A number counts as taken when a unit of any AddressType holds it, as the Address
+            // setter checks the whole bus.
+            var all = new HashSet<uint>( GetAll( controlSystemId, series ).Select( a => a.Address ) );
             uint min = LesAddressLookup.Ranges[adressType].Item1;
             uint max = LesAddressLookup.Ranges[adressType].Item2;
             for( uint i = min; i <= max; i++ ) {
@@ -342,8 +343,7 @@ namespace Misaro.Data {
             foreach( var rangeGroup in addressesByRange ) {
                 // Only the VRF series is checked. Null entries are skipped. Each type's group must
                 // fit into its own free count.
-                var takenOnBus = new HashSet<uint>( GetAll( controlSystem, LesSeries.VRF ).Select( a => a.Address ) );
-                int freeCount = GetFreeAddressesOfRange( controlSystem, LesSeries.VRF, rangeGroup.Key ).Count( adr => !takenOnBus.Contains( adr ) );
+                int freeCount = GetFreeAddressesOfRange( controlSystem, LesSeries.VRF, rangeGroup.Key ).Count();
                 if( freeCount < rangeGroup.Count() ) {
                     return false;
                 }
@@ -354,8 +354,7 @@ namespace Misaro.Data {
 
         public static void ChangeControlSystem( uint newControlSystemId, IEnumerable<UnitAddress> addressesToChange ) {
             foreach( var rangeGroup in addressesToChange.GroupBy( a => a.AddressType ) ) {
-                var takenInNextBus = new HashSet<uint>( GetAll( newControlSystemId, LesSeries.VRF ).Select( a => a.Address ) );
-                var freeInNextBus = GetFreeAddressesOfRange( newControlSystemId, LesSeries.VRF, rangeGroup.Key ).Where( adr => !takenInNextBus.Contains( adr ) ).ToList();
+                var freeInNextBus = GetFreeAddressesOfRange( newControlSystemId, LesSeries.VRF, rangeGroup.Key ).ToList();
                 var devicesInCurrentList = rangeGroup.ToList();
                 // A group that does not fit is left on its old bus while other groups still move,
                 // so the move can be partial.
