@@ -124,14 +124,7 @@ namespace Misaro.Wiring.ViewModel
 		private void CreateGroups()
 		{
 			// Old groups are cleaned up before being dropped so they release their elements.
-			if (Groups?.Any() == true)
-			{
-				foreach (WiringGroup group in Groups)
-				{
-					group.Cleanup();
-				}
-				Groups.Clear();
-			}
+			CleanupGroups();
 			ObservableCollection<WiringGroup> groups = new ObservableCollection<WiringGroup>();
 			// Only indoor units whose remote control has a group above zero count, and a group
 			// needs at least two such units. A lone unit in a group gets no WiringGroup.
@@ -328,12 +321,8 @@ namespace Misaro.Wiring.ViewModel
 			}
 		}
 
-		public void Cleanup()
+		private void CleanupGroups()
 		{
-			RemoteControlDevice.DataChanged -= RemoteControlDevice_DataChanged;
-			RemoteControlDevice.GroupChanged -= RemoteControlDevice_DataChanged;
-			WiringElementIndoorUnit.AnyUnitAccessoriesCollectionChanged -= WiringElementIndoorUnit_AnyUnitAccessoriesCollectionChanged;
-			Schematics?.Clear();
 			if (Groups?.Any() == true)
 			{
 				foreach (WiringGroup group in Groups)
@@ -342,6 +331,15 @@ namespace Misaro.Wiring.ViewModel
 				}
 				Groups.Clear();
 			}
+		}
+
+		public void Cleanup()
+		{
+			RemoteControlDevice.DataChanged -= RemoteControlDevice_DataChanged;
+			RemoteControlDevice.GroupChanged -= RemoteControlDevice_DataChanged;
+			WiringElementIndoorUnit.AnyUnitAccessoriesCollectionChanged -= WiringElementIndoorUnit_AnyUnitAccessoriesCollectionChanged;
+			Schematics?.Clear();
+			CleanupGroups();
 			if (Elements != null)
 			{
 				foreach (WiringElement element in Elements)
