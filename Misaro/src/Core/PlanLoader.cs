@@ -1428,7 +1428,7 @@ namespace Misaro.Core
 					// BG IMAGE
 					if ( !fileIsTXML ) {
 						XmlNode node = floorNode.SelectSingleNode( "FloorBackground" );
-						if ( node.InnerText.Length > 0 ) {
+						if ( node != null && node.InnerText.Length > 0 ) {
 
 							string data;
 							// The key must match the one SavePlanFile passes to AddBitmap
