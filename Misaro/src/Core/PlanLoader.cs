@@ -794,6 +794,11 @@ namespace Misaro.Core
 				w.WriteAttributeString("IpAddress", remoteControl.IpAddress.ToString());
 			}
 
+			if(remoteControl.ParentBusId != -1)
+            {
+				w.WriteAttributeString("ParentBusId", remoteControl.ParentBusId.ToString());
+            }
+
 			if (remoteControl.ControlledItems?.Any() == true)
 			{
 				w.WriteStartElement("ControlledItems");
@@ -805,11 +810,6 @@ namespace Misaro.Core
 				}
 				w.WriteEndElement();
 			}
-
-			if(remoteControl.ParentBusId != -1)
-            {
-				w.WriteAttributeString("ParentBusId", remoteControl.ParentBusId.ToString());
-            }
 
 			w.WriteEndElement();
 		}
