@@ -96,8 +96,8 @@ namespace Misaro.Data
 		{
 			set
 			{
-				ImageSource = KlimaConfig.OutdoorUnitsImageDir + value;
-				ImageSourceHi = KlimaConfig.OutdoorUnitsHiResImageDir + value;
+				ImageSource = KlimaConfig.IndoorUnitsImageDir + value;
+				ImageSourceHi = KlimaConfig.IndoorUnitsHiResImageDir + value;
 			}
 		}
 
