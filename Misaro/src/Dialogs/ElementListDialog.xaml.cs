@@ -92,8 +92,15 @@ namespace Misaro.Dialogs
             // Nothing is written unless the export dialog returns true.
             if (dlg.DialogResult == true)
             {
-                ExportDocument ed = new ExportDocument();
-                ed.ExportCsv(dlg.FileName, dlg.GetCsvOptions());
+                if (dlg.IsCsvChecked == true)
+                {
+                    ExportDocument ed = new ExportDocument();
+                    ed.ExportCsv(dlg.FileName, dlg.GetCsvOptions());
+                }
+                if (dlg.IsRtfChecked == true)
+                {
+                    new RtfExport().Export(dlg.RtfFileName);
+                }
             }
         }
     }
