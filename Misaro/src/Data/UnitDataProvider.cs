@@ -1485,7 +1485,7 @@ namespace Misaro.Data
                 foreach (var pair in input.Split(new[] { ',' })
                                           .Select(s => s.Split(new[] { ':' })).Where(parts => parts.Length == 2))
                 {
-                    if (double.TryParse(pair[1].Trim(), out var number))
+                    if (SxDouble.TryParseInvariant(pair[1].Trim(), out var number))
                         yield return new Tuple<string, double>(pair[0].Trim(), number);
                 }
             }
