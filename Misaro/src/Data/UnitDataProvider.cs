@@ -1525,7 +1525,7 @@ namespace Misaro.Data
             {
                 OutdoorUnitData ouDat = indexedOutdoorUnitsToSearchIn[key];
                 string[] keyExpldForGroups = key.Split(new[] { '_' });
-                if (keyExpldForGroups.Length > 1)
+                if (keyExpldForGroups.Length > 2)
                 {
                     string groupId = keyExpldForGroups[0] + "_" + keyExpldForGroups[1] + "_" + keyExpldForGroups[2];
                     List<OutdoorUnitData> refList;
