@@ -1925,7 +1925,7 @@ namespace Misaro.Data
 
         public static XmlNodeList GetIndoorUnitsXML()
         {
-            return _xmlUnits?.SelectNodes("IndoorUnits/Unit");
+            return _xmlUnits?.SelectNodes("Units/IndoorUnits/Unit");
         }
 
         public static XmlNode GetIndoorUnitXML(string title)
